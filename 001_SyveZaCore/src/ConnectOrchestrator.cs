@@ -1298,8 +1298,8 @@ public sealed partial class ConnectOrchestrator
     {
         // Only sign-out and account change sever a chain. Every other reason is a steering bump.
         var bump = reason is "sign_out" or "account_change"
-            ? GenerationRules.Bump.ChainSevering
-            : GenerationRules.Bump.Steering;
+            ? GenerationRules.Bump.AccountChange
+            : GenerationRules.Bump.UserDisconnect;
         tapSeq++;
         chainTimer?.Dispose();
         chainTimer = null;
@@ -1388,9 +1388,8 @@ public sealed partial class ConnectOrchestrator
         EndAttempt(a, $"cancelled way={way}");
         deps.Recovery.OnDisconnected();
         ReadSuspect();
-        // Any outcome other than Cancelled means the host has a session, so it is told to stop and
-        // the lane waits for that.
-        if (way != ConnectOwnership.ConnectingDisconnect.Cancelled)
+        // StopTunnel means the host has a session, so it is told to stop and the lane waits for that.
+        if (way == ConnectOwnership.ConnectingDisconnect.StopTunnel)
         {
             EmitSessionSummary("stop", null);
             session = null;
@@ -1827,7 +1826,7 @@ public sealed partial class ConnectOrchestrator
             phase = SettledPhase();
             probes.OnSessionChanged(false);
             var info = new DropInfo("host_crashed", (long)Math.Max(0, (deps.Clock.UtcNow - serving.ConnectedAtUtc).TotalSeconds),
-                ExitKind: lost.Kind, ExitCode: lost.ExitCode);
+                LossKind: lost.Kind, ExitCode: lost.ExitCode);
             var verdict = deps.Recovery.OnUnexpectedDrop(serving, info);
             Execute(verdict, birth, null);
         }
@@ -2133,7 +2132,7 @@ public sealed partial class ConnectOrchestrator
         var first = string.Equals(birth.Intent.Site, EscapeSite, StringComparison.Ordinal);
         var escape = new ConnectAttemptRecord.EscapeInfo(
             ConnectEscapeRules.DecisionLabel(attribution.ErrorCode, eligible, first, true, true, false),
-            Chosen: birth.Hop + 1);
+            Hop: birth.Hop + 1);
         var phases = a?.PhaseMs ?? new Dictionary<string, long>(StringComparer.Ordinal);
         return ConnectAttemptRecord.Metadata(
             EngineRecordFor(null, f, records, phases), RaceRecordsFor(records),

@@ -8,5 +8,5 @@ namespace SyveZa.Core;
 public sealed record DiagSection(
     string Title,
     IReadOnlyList<string> Lines,
-    bool Redact,
-    bool Trimmable);
+    bool Redact = false,
+    bool Trimmable = false);

@@ -4,11 +4,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
-/// <summary>One named section of a diagnostics report; trimmable sections lose
-/// their oldest lines first when the report is over budget.</summary>
-public readonly record struct DiagSection(
-    string Title, IReadOnlyList<string> Lines, bool Redact, bool Trimmable);
-
 /// <summary>Builds the plain-text diagnostics export under a byte cap.</summary>
 public static partial class DiagnosticsReport
 {

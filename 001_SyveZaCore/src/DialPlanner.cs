@@ -116,13 +116,13 @@ public sealed class DialPlanner : IDialPlanner
         var (best, trace) = ChooseBestPolicy.ChooseBestTraced(
             autoServers,
             health,
-            staleSkip: true,
+            hy2Primary: true,
             now: now,
-            connectedServerId: connectedServerId?.Invoke(),
-            deviceSpreadSeed: seed,
-            loadBalance: !flags.IsOff("load"),
+            currentId: connectedServerId?.Invoke(),
+            spreadSeed: seed,
+            loadEnabled: !flags.IsOff("load"),
             hy2First: hy2First,
-            autoDirect: false);
+            coreRailsOnly: false);
         LastPickTrace = trace;
         var bestPlan = best;
         // With no held region, the lock comes only from the chosen best server.
@@ -148,18 +148,18 @@ public sealed class DialPlanner : IDialPlanner
         var (inRegionBest, _) = ChooseBestPolicy.ChooseBestTraced(
             inRegion,
             health,
-            staleSkip: true,
+            hy2Primary: true,
             now: now,
-            connectedServerId: connectedServerId?.Invoke(),
-            deviceSpreadSeed: null,
-            loadBalance: !flags.IsOff("load"),
+            currentId: connectedServerId?.Invoke(),
+            spreadSeed: null,
+            loadEnabled: !flags.IsOff("load"),
             hy2First: hy2First,
-            autoDirect: false);
+            coreRailsOnly: false);
         string held = AutoRoutePolicy.EffectiveRegionLock(region, inRegionBest);
         // Candidates are drawn from every auto-rail server with the region passed as held, not
         // only from inRegion.
         var ordered = AutoRoutePolicy.Candidates(inRegionBest, servers, health, AutoRoutePolicy.Hy2State.Unknown,
-            AutoRoutePolicy.WindowsAutoRails, now, heldRegion: region);
+            AutoRoutePolicy.WindowsAutoRails, now, regionLock: region);
         var raceCands = AutoRoutePolicy.RaceList(ordered, held);
         bool raceOn = !flags.IsOff("race");
         // On the single path, RegionHeld is "unknown_race" only when racing was allowed and

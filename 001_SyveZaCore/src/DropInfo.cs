@@ -1,7 +1,7 @@
 namespace SyveZa.Core;
 
 /// <summary>Details of a dropped tunnel, stored for the eventual failed/ended presentation.</summary>
-public sealed record DropInfo(string Cause, long UptimeS, string? Id, int? Code,
-    int? EngineReason, string? Detail,
+public sealed record DropInfo(string Cause, long UptimeS, string? Id = null, int? Code = null,
+    int? EngineReason = null, string? Detail = null,
     HostLossKind? LossKind = null,
     int? ExitCode = null);

@@ -7,6 +7,13 @@ namespace SyveZa.Core;
 /// <summary>Typed build failure (named code + field).</summary>
 public sealed class EngineConfigBuildException : Exception
 {
+    public EngineConfigBuildException(ConfigBuildError code, string field)
+        : base($"engine config build failed: {code} at {field}")
+    {
+        Code = code;
+        Field = field;
+    }
+
     public ConfigBuildError Code { get; }
     public string Field { get; }
 }

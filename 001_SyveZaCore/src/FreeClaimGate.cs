@@ -64,8 +64,8 @@ public sealed class FreeClaimGate
             return string.Equals(outcome, OutcomeGranted, StringComparison.Ordinal)
                 ? ClaimVerdict.Refresh
                 : ClaimVerdict.Retry;
-        // Any me branch other than Paid, Free or Expired refreshes.
-        return branch is MeBranch.Paid or MeBranch.Free or MeBranch.Expired
+        // Any me branch other than NoSubscription, Suspended or Expired refreshes.
+        return branch is MeBranch.NoSubscription or MeBranch.Suspended or MeBranch.Expired
             ? ClaimVerdict.Stop
             : ClaimVerdict.Refresh;
     }

@@ -36,7 +36,7 @@ public static class HostExitPolicy
     {
         // A deliberate stop is never restarted, whatever the code; a nonzero code only asks for
         // cleanup first.
-        if (origin is StdioOrigin.Shutdown or StdioOrigin.GateRejected)
+        if (origin is StdioOrigin.Shutdown or StdioOrigin.SessionEnding)
         {
             return new StdioVerdict(
                 HostLossKind.Shutdown,

@@ -17,5 +17,5 @@ public abstract record HostStartResult
     }
 
     public sealed record Started(IHostChannel Channel, IHostProcessControl Control) : HostStartResult;
-    public sealed record Failed(string Error, int? NativeErrorCode) : HostStartResult;
+    public sealed record Failed(string Error, int? NativeErrorCode = null) : HostStartResult;
 }

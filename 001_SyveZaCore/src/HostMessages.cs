@@ -109,10 +109,10 @@ public sealed class HostQueryTracker
         lock (gate)
         {
             next += 1;
-            // Both kinds share one counter, so ids stay unique across kinds. Registering Profiles
-            // and then another kind yields "p1" and then "b2". Any kind other than Profiles gets
+            // Both kinds share one counter, so ids stay unique across kinds. Registering Probe
+            // and then another kind yields "p1" and then "b2". Any kind other than Probe gets
             // the "b" prefix.
-            var reqId = (kind == HostQueryKind.Profiles ? "p" : "b") + next.ToString(CultureInfo.InvariantCulture);
+            var reqId = (kind == HostQueryKind.Probe ? "p" : "b") + next.ToString(CultureInfo.InvariantCulture);
             inFlight.Add((reqId, instance, kind));
             return reqId;
         }

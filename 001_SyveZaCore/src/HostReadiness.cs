@@ -10,7 +10,7 @@ public abstract record HostReadiness
     public sealed record Ready(HostInfo Info) : HostReadiness;
 
     /// <summary>Terminal not-ready answer (service reason or local decode failure).</summary>
-    public sealed record NotReady(HostNotReadyReason Reason, string Detail) : HostReadiness;
+    public sealed record NotReady(HostNotReadyReason Reason, string? Detail = null) : HostReadiness;
 
     /// <summary>
     /// The private constructor limits derivation to the nested records, so the outcome is exactly

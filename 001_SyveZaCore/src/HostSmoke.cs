@@ -77,7 +77,7 @@ public static class HostSmoke
     {
         ArgumentNullException.ThrowIfNull(launcher);
         ArgumentNullException.ThrowIfNull(uiVersion);
-        var result = await launcher.ConnectAsync(generation: 1, stopIfRunning: false, ct).ConfigureAwait(false);
+        var result = await launcher.ConnectAsync(instance: 1, mayStartService: false, ct).ConfigureAwait(false);
         if (result is not ServiceConnectResult.Connected connected)
         {
             return ServiceWord(result);
@@ -141,7 +141,7 @@ public static class HostSmoke
             await foreach (var lineBytes in channel.ReadLinesAsync(cts.Token).ConfigureAwait(false))
             {
                 var line = PipeCodec.DecodeHostLine(lineBytes.Span);
-                if (line.Status != PipeCodec.DecodeStatus.Ok)
+                if (line.Status != PipeCodec.LineStatus.Ok)
                 {
                     return "no_hello_ok";
                 }

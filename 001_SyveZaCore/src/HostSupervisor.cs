@@ -227,13 +227,13 @@ public sealed class HostSupervisor : IHostLink, IHostDiagnostics
 
     public async Task ShutdownAsync(CancellationToken ct)
     {
-        Post(new HostSupervisorMachine.Event.Shutdown(endSession: false));
+        Post(new HostSupervisorMachine.Event.Shutdown(SessionEnding: false));
         await completed.Task.WaitAsync(ct).ConfigureAwait(false);
     }
 
     public async Task SessionEndingAsync(CancellationToken ct)
     {
-        Post(new HostSupervisorMachine.Event.Shutdown(endSession: true));
+        Post(new HostSupervisorMachine.Event.Shutdown(SessionEnding: true));
         await completed.Task.WaitAsync(ct).ConfigureAwait(false);
     }
 

@@ -26,7 +26,7 @@ public sealed partial class HostSupervisorMachine
         public sealed record GateRejected(long Instance, string Reason) : Event;
         public sealed record CleanupExited(int ExitCode, bool TimedOut, CleanupReport Report) : Event;
         public sealed record StaleKilled : Event;
-        public sealed record LaunchFailed(string Error, int? NativeErrorCode) : Event;
+        public sealed record LaunchFailed(string Error, int? NativeErrorCode = null) : Event;
         public sealed record Spawned(long Instance) : Event;
         public sealed record HelloOk(long Instance, HostHelloOk Body) : Event;
         public sealed record Message(long Instance, HostMessage Body) : Event;

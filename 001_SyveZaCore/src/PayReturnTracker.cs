@@ -328,7 +328,7 @@ public sealed class PayReturnTracker
         // only on the shell's own checks.
         if (!background)
             p = p with { LastOutcome = outcome };
-        if (outcome == PayOutcome.Changed)
+        if (outcome == PayOutcome.Paid)
         {
             // Remember which account the purchase was for: the toast may only be shown while
             // that account is still the one signed in.

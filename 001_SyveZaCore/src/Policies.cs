@@ -2,15 +2,6 @@ using SyveZa.Models;
 
 namespace SyveZa.Core;
 
-/// <summary>
-/// Members carry values from zero in declaration order, so inserting or reordering one shifts every
-/// later value.
-/// </summary>
-public enum NSStatus
-{
-    Idle, Connecting, Connected, Degraded, Failed, LocalOffline, CaptivePortal
-}
-
 public enum NodeHealthSource
 {
     TcpProbe, Engine

@@ -49,25 +49,25 @@ public static class HomeLines
             // Transport errors and no-subscription errors are not shown as stale; they fall
             // through to the cached-config check.
             if (i.HasError && !i.Transport && !IsNoSubscription(i.ErrorCode))
-                return new HomeLine(HomeLineKind.StaleError, ShowsRetry: true, IsDeviceLimit: limit);
+                return new HomeLine(HomeLineKind.StaleError, ShowRetry: true, ShowManageDevices: limit);
 
-            return i.UsingCachedConfig ? new HomeLine(HomeLineKind.CachedConfig, ShowsRetry: true, false) : Nothing;
+            return i.UsingCachedConfig ? new HomeLine(HomeLineKind.CachedConfig, ShowRetry: true, false) : Nothing;
         }
         // Without servers, a refresh in progress hides any error until it finishes.
         if (i.Refreshing)
         {
-            return new HomeLine(HomeLineKind.Loading, ShowsRetry: false, IsDeviceLimit: false);
+            return new HomeLine(HomeLineKind.Loading, ShowRetry: false, ShowManageDevices: false);
         }
         // Unlike the servers branch, transport errors count here. A no-subscription error is left
         // to the subscription check below.
         if (i.HasError && !IsNoSubscription(i.ErrorCode))
         {
-            return new HomeLine(HomeLineKind.LoadError, ShowsRetry: true, IsDeviceLimit: limit);
+            return new HomeLine(HomeLineKind.LoadError, ShowRetry: true, ShowManageDevices: limit);
         }
         // With a subscription present, a no-subscription error code alone shows nothing.
         if (!i.HasSubscription)
         {
-            return new HomeLine(HomeLineKind.NoSubscription, ShowsRetry: false, IsDeviceLimit: false);
+            return new HomeLine(HomeLineKind.NoSubscription, ShowRetry: false, ShowManageDevices: false);
         }
         // Subscribed with no servers, no refresh and no error gives an empty line, while an idle
         // Gate answers NoNodes for the same facts.

@@ -441,9 +441,9 @@ public sealed class RecoveryPolicy : IRecoveryPolicy {
                 string.Create(CultureInfo.InvariantCulture, $"degraded uptime={secs}s cause={cause}")));
             return new RecoveryVerdict.Reconnect(new RetryTarget(session.Target, ChainIntent.AutoRecover("post_connect_attempt")));
         }
-        // TooSoon blocks only hard evidence. A soft cause still reconnects to the same node and is
+        // CrashLoop blocks only hard evidence. A soft cause still reconnects to the same node and is
         // recorded as an attempt. Any other denial falls through to the log-only branch.
-        if (veto == AutoReconnectDenial.TooSoon) {
+        if (veto == AutoReconnectDenial.CrashLoop) {
             if (hard) return HardCrashLoop(session, now, secs, cause);
             Gate.RecordAttempt(now);
             telemetry.Log(RecoveryTelemetry.AutoReconnect(session.Target, ok: true, "post_connect_attempt_same_soft",

@@ -63,7 +63,7 @@ public static class RegionGroups
             foreach (var m in list)
             {
                 var p = NodeName.Parse(m);
-                if (string.Equals(p?.Rail, rail, StringComparison.Ordinal))
+                if (string.Equals(p?.Proto, rail, StringComparison.Ordinal))
                     return m;
             }
         }

@@ -162,7 +162,7 @@ public sealed class EngineConfigService : IEngineConfigBuilder
                     server.Name,
                     degrade,
                     "engine host-side; routing=" + (decision.Routing is null ? "off" : "global"),
-                    ElapsedMs: null));
+                    DurationMs: null));
             }
 
             var mode = decision.Routing is null ? "off" : decision.Routing.Mode == EngineRoutingMode.Rules ? "rules" : "global";
@@ -192,7 +192,7 @@ public sealed class EngineConfigService : IEngineConfigBuilder
                     server.Name,
                     BuildFailedCode,
                     ErrorName(e.Code) + " field=" + e.Field,
-                    ElapsedMs: 0));
+                    DurationMs: 0));
             }
 
             return new EngineConfigResult.Failure(e.Code, e.Field);

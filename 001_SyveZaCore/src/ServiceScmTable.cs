@@ -20,8 +20,8 @@ public static class ServiceScmTable
             ScmReading.Running => ScmStep.ConnectPipe,
             ScmReading.StartPending => ScmStep.WaitRunning,
             ScmReading.DeadlineReached => ScmStep.CannotStart,
-            ScmReading.Stopped when !waiting => mayStart ? ScmStep.StartService : ScmStep.ConnectPipe,
-            ScmReading.Stopped => startCalled ? ScmStep.CannotStart : ScmStep.WaitStarted,
+            ScmReading.Stopped when !waiting => mayStart ? ScmStep.CallStartService : ScmStep.ConnectPipe,
+            ScmReading.Stopped => startCalled ? ScmStep.CannotStart : ScmStep.WaitRunning,
             _ => ScmStep.ScmUnavailable,
         };
     }

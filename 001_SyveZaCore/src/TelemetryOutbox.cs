@@ -293,7 +293,7 @@ public sealed class TelemetryOutbox
         var kind = TelemetrySendRules.Classify(response.Status);
         switch (kind)
         {
-            case TelemetryResponseKind.Accepted:
+            case TelemetryResponseKind.Delivered:
                 // Rejections must be recorded before Done. Once Done has settled an item, its
                 // reason would be ignored.
                 foreach (var (index, reason) in TelemetryWire.BatchErrors(response.Body, items.Count))
@@ -334,7 +334,7 @@ public sealed class TelemetryOutbox
             var response = await PostRawAsync(host + "/api/v2/telemetry/event", item.Wire.ToArray()).ConfigureAwait(false);
             switch (TelemetrySendRules.Classify(response.Status))
             {
-                case TelemetryResponseKind.Accepted:
+                case TelemetryResponseKind.Delivered:
                     result.Done(item);
                     break;
                 case TelemetryResponseKind.RateLimited:

@@ -59,3 +59,32 @@ public class PlanFirstPurchase
     [JsonPropertyName("price")]
     public string Price { get; set; } = "";
 }
+
+public class PlanPrice
+{
+    [JsonPropertyName("price")]
+    public string Price { get; set; } = "";
+
+    [JsonPropertyName("per")]
+    public string Per { get; set; } = "";
+
+    /// <summary>Minor currency units, as in <see cref="PlanFirstPurchase.AmountMinor"/>.</summary>
+    [JsonPropertyName("amount_minor")]
+    public int AmountMinor { get; set; }
+
+    [JsonPropertyName("approx_total")]
+    public string? ApproxTotal { get; set; }
+}
+
+public class PlanPromo
+{
+    /// <summary>Unix seconds.</summary>
+    [JsonPropertyName("until")]
+    public long Until { get; set; }
+
+    [JsonPropertyName("regular_price")]
+    public string RegularPrice { get; set; } = "";
+
+    [JsonPropertyName("regular_amount_minor")]
+    public int RegularAmountMinor { get; set; }
+}
