@@ -71,7 +71,7 @@ namespace SyveZa.Core
 
         /// <summary>
         /// Only the exact <c>scheme://host[:port]</c> form <see cref="ClockObservingHandler"/>
-        /// records: https, or http to a loopback host. Paths, user info and other schemes are
+        /// records, over https. Paths, user info and other schemes are
         /// refused, since the origin is later probed on its own.
         /// </summary>
         public static bool AcceptsOrigin(string? origin)
@@ -81,8 +81,7 @@ namespace SyveZa.Core
                 return false;
             }
 
-            bool scheme = uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback);
-            return scheme && uri.UserInfo.Length == 0
+            return uri.Scheme == Uri.UriSchemeHttps && uri.UserInfo.Length == 0
                 && string.Equals(uri.GetLeftPart(UriPartial.Authority), origin, StringComparison.Ordinal);
         }
 

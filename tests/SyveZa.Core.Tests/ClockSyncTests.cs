@@ -52,10 +52,9 @@ public sealed class ClockSyncTests : IDisposable
     }
 
     [Fact]
-    public void OnlyBareHttpsOrLoopbackOriginsAreAccepted()
+    public void OnlyBareHttpsOriginsAreAccepted()
     {
         Assert.True(ClockSync.AcceptsOrigin("https://cp.example"));
-        Assert.True(ClockSync.AcceptsOrigin("http://127.0.0.1:8080"));
         Assert.False(ClockSync.AcceptsOrigin("http://cp.example"));
         Assert.False(ClockSync.AcceptsOrigin("https://cp.example/api"));
         Assert.False(ClockSync.AcceptsOrigin("https://user@cp.example"));
@@ -68,10 +67,10 @@ public sealed class ClockSyncTests : IDisposable
         var clock = new FixedClock();
         var handler = new DateHandler("Wed, 01 Jan 2025 11:59:55 GMT");
         var sync = Make(clock, handler);
-        sync.RememberOrigin("http://127.0.0.1:9");
+        sync.RememberOrigin("https://127.0.0.1:9");
 
         Assert.True(await sync.RefreshIfStaleAsync());
-        Assert.Equal(new Uri("http://127.0.0.1:9/"), handler.Seen);
+        Assert.Equal(new Uri("https://127.0.0.1:9/"), handler.Seen);
         Assert.Equal(-5, sync.OffsetSecs);
         // Fresh now, so nothing is probed.
         Assert.False(await sync.RefreshIfStaleAsync());

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Localization;
+using AppLanguage = SyveZa.Localization.AppLanguage;
 using SyveZa.Core;
 using SyveZa.Models;
 

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using SyveZa.Core;
-using SyveZa.Helpers;
 using SyveZa.Models;
 using SyveZa.Services;
 
