@@ -300,6 +300,6 @@ public sealed partial class ConnectOrchestrator
             DisarmWatchdog();
             return;
         }
-        
+        ReportStall(birth, wallclockSuspect);
     }
 }
