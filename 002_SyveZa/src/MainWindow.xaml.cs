@@ -264,8 +264,8 @@ public sealed partial class MainWindow : Window
         switch (SmokeScreenMode.Active)
         {
             case Core.SmokeScreen.Settings: ShowTab("settings"); break;
-            case Core.SmokeScreen.Devices: AppNav.OpenSettings("devices"); break;
-            case Core.SmokeScreen.Plans or Core.SmokeScreen.Addons or Core.SmokeScreen.Checkout or Core.SmokeScreen.Undersell: ShowTab("plans"); break;
+            case Core.SmokeScreen.SettingsDevices: AppNav.OpenSettings("devices"); break;
+            case Core.SmokeScreen.Plans or Core.SmokeScreen.PlansOpened or Core.SmokeScreen.PlansPaid or Core.SmokeScreen.PlansUnavailable: ShowTab("plans"); break;
         }
     }
 

@@ -47,7 +47,7 @@ public static class CloseRequestPolicy
         return trigger switch
         {
             CloseTrigger.UserClose => exiting ? CloseAction.AllowClose
-                : (setting == CloseWindowSetting.Tray ? CloseAction.HideToTray : CloseAction.ConfirmExit),
+                : (setting == CloseWindowSetting.Tray ? CloseAction.HideToTray : CloseAction.SlowExit),
             CloseTrigger.TrayExit => exiting ? CloseAction.AllowClose : CloseAction.ConfirmExit,
             CloseTrigger.SystemQuery => exiting ? CloseAction.AgreeOnly : CloseAction.FastExitAndAgree,
             CloseTrigger.SystemConfirm => exiting ? CloseAction.CompleteSystemExit : CloseAction.ExitForSystem,

@@ -53,7 +53,7 @@ public partial class AuthStore : ObservableObject
         // equal accountId.
         var owner = _store.Current?.CredOwner;
         var write = _store.SignIn(token, accountId, email);
-        if (write.Status == CredentialWriteStatus.VaultRefused)
+        if (write.Status == CredentialWriteStatus.WriteFailed)
             AppLog.Warn("auth: credential file not saved at sign-in, vault " + write.FailureKind);
         // 账号变更时清除订阅快照
         if (owner != accountId) SubSnapshotStore.Clear();

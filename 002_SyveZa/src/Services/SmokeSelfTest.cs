@@ -811,14 +811,14 @@ namespace SyveZa.Services
                 {
                     // The host path is resolved from the executable's folder, not the working
                     // directory.
-                    string hostPath = Path.Combine(AppContext.BaseDirectory, @"Resources\pellaria-windows-host.exe");
+                    string hostPath = Path.Combine(AppContext.BaseDirectory, TunnelManager.HostExeRelativePath);
                     var host = new HostProcessLauncher(hostPath, Path.GetDirectoryName(hostPath) ?? AppContext.BaseDirectory, new QuietHostLog(), null);
                     HostSmoke.StdioResult? stdio = null;
                     // One hello/exit exchange for the two stdio cases below: the same process
                     // must not be started twice.
                     HostSmoke.StdioResult GetStdio() => stdio ??= Task.Run(() => HostSmoke.RunStdioAsync(
                         host, Telemetry.AppVersion, Environment.ProcessId, HostTimeouts.HelloFirstInstall, HostTimeouts.CloseInputWait, CancellationToken.None)).GetAwaiter().GetResult();
-                    Case("host-01", "host stdio hello", @"Resources\pellaria-windows-host.exe --stdio, hello v=1", "hello_ok v=1",
+                    Case("host-01", "host stdio hello", TunnelManager.HostExeRelativePath + " --stdio, hello v=1", "hello_ok v=1",
                         () => GetStdio().Hello);
                     Case("host-02", "host exit after stdin closed", "close stdin after hello_ok", "exit 0",
                         () => GetStdio().Exit);
@@ -826,7 +826,7 @@ namespace SyveZa.Services
                     // own process.
                     Task<string> CleanupCheckAsync()
                         => HostSmoke.RunCleanupAsync(host, CancellationToken.None);
-                    Case("host-03", "host --cleanup", @"Resources\pellaria-windows-host.exe --cleanup", "cleanup exit 0 report ok",
+                    Case("host-03", "host --cleanup", TunnelManager.HostExeRelativePath + " --cleanup", "cleanup exit 0 report ok",
                         () => Task.Run(CleanupCheckAsync).GetAwaiter().GetResult());
                 }
             }

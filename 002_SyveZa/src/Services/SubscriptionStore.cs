@@ -282,10 +282,10 @@ public partial class SubscriptionStore : ObservableObject
             // itself superseded and discards its answer or error.
             _refreshSeq.Advance(seq);
             var branch = MeDecode.Branch(me.Subscription, me.Sub != null);
-            if (branch is MeBranch.None or MeBranch.Expired or MeBranch.Freez)
+            if (branch is MeBranch.NoSubscription or MeBranch.Expired or MeBranch.Suspended)
             {
                 // An account with nothing first tries the free claim; one attempt per gate.
-                if (!(branch == MeBranch.None && HoldForClaim(tokenAtRequest)))
+                if (!(branch == MeBranch.NoSubscription && HoldForClaim(tokenAtRequest)))
                 {
                     AppLog.Info($"subscription: /me says no entitlement ({branch}), erased");
                     UsingCachedConfig = false;
@@ -337,7 +337,7 @@ public partial class SubscriptionStore : ObservableObject
             // A failed credential write is only logged and the refresh still applies. UserUUID is
             // read back from AuthStore afterwards rather than taken from sub.UserUuid.
             var credResult = AuthStore.Instance.Credentials.TryStoreCredentials(tokenAtRequest, sub.UserUuid, sub.Hy2KeyWrapped);
-            if (credResult.Status == CredentialWriteStatus.Failed)
+            if (credResult.Status == CredentialWriteStatus.WriteFailed)
                 AppLog.Warn($"subscription: credentials not saved, vault {credResult.FailureKind}");
             UserUUID = AuthStore.Instance.UserUuid;
             Servers.Clear();
@@ -468,17 +468,17 @@ public partial class SubscriptionStore : ObservableObject
                     AppLog.Info("subscription: free claim result arrived after the session changed, discarded");
                     return;
                 }
-                if (verdict != ClaimVerdict.Transient) break;
+                if (verdict != ClaimVerdict.Retry) break;
                 // When the gate gives no further delay, the retry budget is spent and a transient
                 // failure becomes terminal.
-                if (gate.NextDelaySecs() is not { } delay) { verdict = ClaimVerdict.Terminal; break; }
+                if (gate.NextDelaySecs() is not { } delay) { verdict = ClaimVerdict.Stop; break; }
                 AppLog.Info($"subscription: free claim failed ({outcomeName}), retry in {delay} s");
                 await Task.Delay(TimeSpan.FromSeconds(delay));
             } while (!ClaimStale(token, gate));
             // The verdict is still transient only when the loop ended because the claim went stale
             // after a delay. The gate then belongs to another session and is left untouched.
-            if (verdict == ClaimVerdict.Transient) return;
-            var ok = verdict == ClaimVerdict.Granted;
+            if (verdict == ClaimVerdict.Retry) return;
+            var ok = verdict == ClaimVerdict.Refresh;
             LogFetch(FreeClaimGate.OutcomeRecord(ok, outcomeName, attempts, watch.ElapsedMilliseconds));
             AppLog.Info($"subscription: free claim finished ({outcomeName}), {(ok ? "refreshing" : "stopped, erased")}");
             if (ok)
@@ -488,7 +488,7 @@ public partial class SubscriptionStore : ObservableObject
                 if (granted) Volatile.Write(ref _claimedAtUnix, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 // The gate is closed out and IsClaiming cleared before the follow-up refresh. That
                 // refresh takes its own sequence number and applies the new plan.
-                gate.End(parked: true);
+                gate.End(granted: true);
                 IsClaiming = false;
                 await RefreshAsync("claim");
             }
@@ -525,14 +525,14 @@ public partial class SubscriptionStore : ObservableObject
         }
         catch (APIException ex)
         {
-            var verdict = FreeClaimGate.IsTransient(ex.StatusCode) ? ClaimVerdict.Transient : ClaimVerdict.Terminal;
+            var verdict = FreeClaimGate.IsTransient(ex.StatusCode) ? ClaimVerdict.Retry : ClaimVerdict.Stop;
             return (verdict, ex.StatusCode != 0 ? $"http_{ex.StatusCode}" : "transport", false);
         }
         catch (Exception ex)
         {
             // Any non-API failure, including decode, is judged transient and is retried under the
             // gate's delays.
-            return (ClaimVerdict.Transient, ex is System.Text.Json.JsonException ? "decode" : "error", false);
+            return (ClaimVerdict.Retry, ex is System.Text.Json.JsonException ? "decode" : "error", false);
         }
     }
 
@@ -544,7 +544,7 @@ public partial class SubscriptionStore : ObservableObject
         SelectedServer = null;
         UserUUID = null;
         var result = AuthStore.Instance.Credentials.TryClearCredentials(tokenAtRequest);
-        if (result.Status == CredentialWriteStatus.Failed)
+        if (result.Status == CredentialWriteStatus.WriteFailed)
             AppLog.Warn($"subscription: credentials not cleared on disk, vault {result.FailureKind}");
         // The erased state is persisted, so a restart does not bring back the old plan or servers.
         PersistSnapshot();

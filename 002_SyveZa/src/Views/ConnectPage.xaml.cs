@@ -371,37 +371,39 @@ public sealed partial class ConnectPage : Page
     {
         var store = SubscriptionStore.Instance;
         var line = HomeLines.Decide(new HomeLineInput(
-            hasNodes: store.Servers.Count > 0,
-            isRefreshing: store.IsRefreshing,
-            hasSubscription: store.HasSubscription,
-            hasError: !string.IsNullOrEmpty(store.LastError),
-            errorCode: store.LastErrorCode,
-            transport: store.LastErrorTransport,
-            usingCachedConfig: store.UsingCachedConfig,
-            isConnected: TunnelManager.Instance.Presented == NSStatus.Connected,
-            isClaiming: store.IsClaiming));
-        NodeLinePanel.Visibility = line.Kind == HomeLineKind.Idle ? Visibility.Collapsed : Visibility.Visible;
+            HasServers: store.Servers.Count > 0,
+            Refreshing: store.IsRefreshing,
+            HasSubscription: store.HasSubscription,
+            HasError: !string.IsNullOrEmpty(store.LastError),
+            ErrorCode: store.LastErrorCode,
+            Transport: store.LastErrorTransport,
+            UsingCachedConfig: store.UsingCachedConfig,
+            Connected: TunnelManager.Instance.Presented == NSStatus.Connected,
+            Claiming: store.IsClaiming));
+        NodeLinePanel.Visibility = line.Kind == HomeLineKind.None ? Visibility.Collapsed : Visibility.Visible;
         // 加载或领取中显示加载行。
-        LoadingRow.Visibility = line.Kind is HomeLineKind.Loading or HomeLineKind.Claiming
+        LoadingRow.Visibility = line.Kind is HomeLineKind.Loading or HomeLineKind.PreparingFree
             ? Visibility.Visible
             : Visibility.Collapsed;
-        LoadingText.Text = Localization.T(line.Kind == HomeLineKind.Claiming
+        LoadingText.Text = Localization.T(line.Kind == HomeLineKind.PreparingFree
             ? "connect.preparing_free"
             : "common.loading");
 
-        // Failed and DeviceLimit show the store's LastError text as is, not a localized key.
+        // Error lines, device limit included, show the store's LastError text as is, not a
+        // localized key.
         var headline = line.Kind switch
         {
-            HomeLineKind.Failed or HomeLineKind.DeviceLimit => store.LastError ?? "",
-            HomeLineKind.Cached => Localization.T("connect.using_cached_config"),
-            HomeLineKind.Unsubscribed => Localization.T("connect.no_subscription"),
+            HomeLineKind.StaleError or HomeLineKind.LoadError => store.LastError ?? "",
+            HomeLineKind.CachedConfig => Localization.T("connect.using_cached_config"),
+            HomeLineKind.NoSubscription => Localization.T("connect.no_subscription"),
             _ => ""
         };
         var changed = !string.Equals(NodeLineText.Text, headline, StringComparison.Ordinal);
         NodeLineText.Text = headline;
         NodeLineText.Visibility = headline.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        // Only Failed gets the error tone; DeviceLimit and the rest stay muted.
-        GoState(ref _lineState, line.Kind == HomeLineKind.Failed ? "LineError" : "LineMuted");
+        // Only error lines get the error tone; the device limit and the rest stay muted.
+        GoState(ref _lineState, line.Kind is HomeLineKind.StaleError or HomeLineKind.LoadError && !line.ShowManageDevices
+            ? "LineError" : "LineMuted");
 
         RetryBtn.Visibility = line.ShowRetry ? Visibility.Visible : Visibility.Collapsed;
         // A refresh in flight disables retry and shows its small ring.
@@ -410,7 +412,7 @@ public sealed partial class ConnectPage : Page
         RetrySpin.Visibility = store.IsRefreshing ? Visibility.Visible : Visibility.Collapsed;
 
         ManageDevicesBtn.Visibility = line.ShowManageDevices ? Visibility.Visible : Visibility.Collapsed;
-        SubscribeHintBtn.Visibility = line.Kind == HomeLineKind.Unsubscribed
+        SubscribeHintBtn.Visibility = line.Kind == HomeLineKind.NoSubscription
             ? Visibility.Visible
             : Visibility.Collapsed;
         // 行文本变更时通知读屏。
@@ -510,45 +512,45 @@ public sealed partial class ConnectPage : Page
         }
         var tunnel = TunnelManager.Instance;
         var store = SubscriptionStore.Instance;
-        // userWantsConnect is true only from Idle or Error. isSignedIn here checks UserUUID,
+        // idle is true only from Disconnected or Error. hasCredentials here checks UserUUID,
         // separate from the AuthStore check above.
         var gate = HomeLines.Gate(
-            userWantsConnect: tunnel.State is TunnelManager.Status.Idle or TunnelManager.Status.Error,
-            hasNodes: store.Servers.Count > 0,
-            isSignedIn: !string.IsNullOrEmpty(store.UserUUID),
+            idle: tunnel.State is TunnelManager.Status.Disconnected or TunnelManager.Status.Error,
+            hasServers: store.Servers.Count > 0,
+            hasCredentials: !string.IsNullOrEmpty(store.UserUUID),
             hasSubscription: store.HasSubscription,
-            isRefreshing: store.IsRefreshing,
+            refreshing: store.IsRefreshing,
             hasError: !string.IsNullOrEmpty(store.LastError),
             errorCode: store.LastErrorCode,
-            isClaiming: store.IsClaiming);
-        if (gate != TapGate.Connect)
+            claiming: store.IsClaiming);
+        if (gate != TapGate.Tap)
         {
             AppLog.Info("connect: home tap held (" + gate + "), nodes " + store.Servers.Count
                         + ", refreshing " + store.IsRefreshing);
         }
         switch (gate)
         {
-            case TapGate.Connect:
+            case TapGate.Tap:
                 // The page hint clears before Tap so only tunnel notices remain. Later tunnel
                 // changes arrive through OnTunnelChanged.
                 _localHintKey = null;
                 tunnel.Tap();
                 SyncHint();
                 break;
-            case TapGate.ToSubscribe:
+            case TapGate.GoPlans:
                 HomeRoutes.Request(HomeRoute.Plans);
                 break;
             case TapGate.Wait:
-                SetLocalHint("common.loading", ConnectOrchestratorSnapshot.NoticeTone.Active);
+                SetLocalHint("common.loading", ConnectOrchestratorSnapshot.NoticeTone.Muted);
                 break;
-            case TapGate.RefreshFirst:
+            case TapGate.NoNodes:
                 // The no-nodes hint shows before the refresh; the SyncSelected after store changes
                 // may replace or clear it.
                 SetLocalHint("windows.connect.no_nodes", ConnectOrchestratorSnapshot.NoticeTone.Error);
                 await store.RefreshAsync("refresh");
                 break;
-            case TapGate.Claim:
-                SetLocalHint("common.loading", ConnectOrchestratorSnapshot.NoticeTone.Active);
+            case TapGate.Refresh:
+                SetLocalHint("common.loading", ConnectOrchestratorSnapshot.NoticeTone.Muted);
                 await store.RefreshAsync("refresh");
                 break;
         }

@@ -171,7 +171,7 @@ namespace SyveZa.Views
                 AppLog.Warn($"login: {(isSignup ? "signup" : "sign-in")} failed, {(ex.ServerCode.Length > 0 ? ex.ServerCode : ex.ErrorKey)} (HTTP {ex.StatusCode})");
                 // Fold the Windows-specific variant into the shared key.
                 var completionKey = ex.ErrorKey == "error.account_disabled.windows" ? "error.account_disabled" : ex.ErrorKey;
-                Telemetry.Instance.Log(isSignup ? "auth.signup.fail" : "auth.login.fail", "error", errorLabel: completionKey);
+                Telemetry.Instance.Log(isSignup ? "auth.signup.fail" : "auth.login.fail", "error", errorCode: completionKey);
             }
             catch (Exception ex)
             {
@@ -181,7 +181,7 @@ namespace SyveZa.Views
                 var decode = ex is System.Text.Json.JsonException;
                 ShowError(decode ? Localization.T("error.decode") : Localization.T("error.unexpected.signin"));
                 Telemetry.Instance.Log(isSignup ? "auth.signup.fail" : "auth.login.fail", "error",
-                    errorLabel: decode ? "error.decode" : "error.unknown");
+                    errorCode: decode ? "error.decode" : "error.unknown");
             }
             finally { SetBusy(false); }
         }

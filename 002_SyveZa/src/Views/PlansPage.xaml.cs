@@ -222,7 +222,7 @@ public sealed partial class PlansPage : Page
         _tappedPay = false;
         _scrolled = false;
         _errDismissed = false;
-        Telemetry.Instance.Log(EventShown, extra: new Dictionary<string, object>
+        Telemetry.Instance.Log(EventShown, metadata: new Dictionary<string, object>
         {
             ["method"] = MethodWechat,
             ["entry"] = EntryTab,
@@ -240,7 +240,7 @@ public sealed partial class PlansPage : Page
         if (_leaveSent) return;
         // Set before logging, so a repeat call never sends a second leave.
         _leaveSent = true;
-        Telemetry.Instance.Log(EventLeave, extra: new Dictionary<string, object>
+        Telemetry.Instance.Log(EventLeave, metadata: new Dictionary<string, object>
         {
             ["entry"] = EntryTab,
             ["secs"] = SecsSinceShown(),
@@ -272,7 +272,7 @@ public sealed partial class PlansPage : Page
         };
         // "from" is left out when nothing was selected before.
         if (previous.Length > 0) ev["from"] = previous;
-        Telemetry.Instance.Log(EventSelect, extra: ev);
+        Telemetry.Instance.Log(EventSelect, metadata: ev);
         Redraw();
     }
 

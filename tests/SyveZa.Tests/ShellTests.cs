@@ -1,0 +1,54 @@
+using SyveZa.Services;
+using AppLanguage = SyveZa.Localization.AppLanguage;
+
+namespace SyveZa.Tests;
+
+public class ShellTests
+{
+    [Fact]
+    public void DefaultWindowScalesWithDpiCapsToTheWorkAreaAndCentres()
+    {
+        // 150% on a 1080p laptop: 1920x1200 wanted, capped to 92% of 1920x1032.
+        Assert.Equal(new WindowSizing.Rect(77, 41, 1766, 949),
+            WindowSizing.Compute(144, new WindowSizing.Rect(0, 0, 1920, 1032), 1280, 800));
+        // A second screen's origin carries through.
+        Assert.Equal(new WindowSizing.Rect(2240, 120, 1280, 800),
+            WindowSizing.Compute(96, new WindowSizing.Rect(1920, 0, 1920, 1040), 1280, 800));
+        Assert.Null(WindowSizing.Compute(96, new WindowSizing.Rect(1920, 0, 1920, 0), 1280, 800));
+    }
+
+    [Fact]
+    public void WindowLogLineNamesAnUnreadableDpiAndAnUnmovedWindow()
+    {
+        var work = new WindowSizing.Rect(0, 0, 1024, 720);
+        Assert.Equal("window: dpi 0 (unreadable, using 96), scale 100%, work area 0,0 1024x720, wanted 1280x800, set 41,29 942x662, now 41,29 942x662",
+            WindowSizing.LogLine(0, work, WindowSizing.Compute(0, work, 1280, 800), new WindowSizing.Rect(41, 29, 942, 662)));
+        var empty = new WindowSizing.Rect(0, 0, 0, 0);
+        Assert.Equal("window: dpi 96, scale 100%, work area 0,0 0x0, wanted 1280x800, not moved (empty work area), now 26,26 1280x800",
+            WindowSizing.LogLine(96, empty, WindowSizing.Compute(96, empty, 1280, 800), new WindowSizing.Rect(26, 26, 1280, 800)));
+    }
+
+    [Fact]
+    public void PlanLineNamesThePlanAndItsExpiryOrTheDateAlone()
+    {
+        var expires = new DateTime(2027, 1, 5, 23, 30, 0);
+        Assert.Equal("Weekly · expires Jan 5, 2027", PlanRowText.Line("unknown_22", expires, false, AppLanguage.En));
+        Assert.Equal("Expired Jan 5, 2027", PlanRowText.Line("Half-year", expires, true, AppLanguage.En));
+        Assert.Equal("月付 · 已于 2027年1月5日到期", PlanRowText.Line("monthly", expires, true, AppLanguage.ZhHans));
+    }
+
+    [Fact]
+    public void LifetimeAndFreePlansShowNoDateEvenInGrace()
+    {
+        var expires = new DateTime(2027, 1, 5, 23, 30, 0);
+        Assert.Equal("Lifetime", PlanRowText.Line("lifetime", expires, true, AppLanguage.En));
+        Assert.Equal("免费版", PlanRowText.Line("free", expires, false, AppLanguage.ZhHans));
+    }
+
+    [Fact]
+    public void ClosingTheWindowRunsTheSlowExitThenLetsTheSecondCloseThrough()
+    {
+        Assert.Equal(CloseAction.SlowExit, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: false));
+        Assert.Equal(CloseAction.AllowClose, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: true));
+    }
+}
