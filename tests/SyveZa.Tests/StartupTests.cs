@@ -32,11 +32,12 @@ public class StartupTests
     [Fact]
     public void CorruptSettingsReadAsEmptyAndTheNextWriteReplacesThem()
     {
-        // The only test that touches AppSettings, so this is its first load.
-        var path = Path.Combine(AppPaths.DataDir, "settings.json");
+        // A file of its own: AppSettings is loaded once per run, and other tests use it too.
+        var path = Path.Combine(StartPath.Root, "corrupt-settings.json");
         File.WriteAllText(path, "this is not json {{{");
-        Assert.Null(AppSettings.GetString("a"));
-        AppSettings.SetString("x", "1");
+        var settings = new SettingsFile(path, true);
+        Assert.Null(settings.GetString("a"));
+        settings.SetString("x", "1");
         using var doc = JsonDocument.Parse(File.ReadAllText(path));
         Assert.Equal("{\"x\":\"1\"}", JsonSerializer.Serialize(doc.RootElement));
     }

@@ -347,8 +347,8 @@ public sealed partial class SettingsPage : Page
     // ================================================================ appearance
     private void Theme_Checked(object sender, RoutedEventArgs e)
     {
-        var theme = sender == ThemeLightRadio ? ThemePrefs.AppTheme.Light
-            : sender == ThemeDarkRadio ? ThemePrefs.AppTheme.Dark
+        var theme = ReferenceEquals(sender, ThemeLightRadio) ? ThemePrefs.AppTheme.Light
+            : ReferenceEquals(sender, ThemeDarkRadio) ? ThemePrefs.AppTheme.Dark
             : ThemePrefs.AppTheme.System;
         if (theme == ThemePrefs.Instance.Current) return;
         ThemePrefs.Instance.SetTheme(theme, (Application.Current as App)?.RootElement);

@@ -1,0 +1,107 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using SyveZa.Core;
+using SyveZa.Services;
+
+namespace SyveZa.Tests;
+
+/// <summary>
+/// The app's API client against the control-plane stand-in (stubs/controlplane), which must already
+/// run at SYVEZA_CONTROLPLANE_URL (default https://localhost:8443; .ci/run starts it). The client
+/// finds it the way the app does, through the host pool's settings.
+/// </summary>
+public class ControlPlaneTests
+{
+    private static readonly string Url =
+        Environment.GetEnvironmentVariable("SYVEZA_CONTROLPLANE_URL") is { Length: > 0 } u ? u.TrimEnd('/') : "https://localhost:8443";
+
+    private const string Password = "standin-pass-1";
+
+    public ControlPlaneTests()
+    {
+        AppSettings.SetString("ns.controlPlane.learnedHosts", JsonSerializer.Serialize(new[] { Url }));
+        AppSettings.SetString("ns.controlPlane.lastGoodHost", Url);
+        // As App does at startup: the client signs requests with the store's session.
+        APIClient.Instance.AuthStore = AuthStore.Instance;
+    }
+
+    private static async Task<string> SignUpAndInAsync()
+    {
+        var email = "t" + Guid.NewGuid().ToString("N")[..12] + "@example.com";
+        await APIClient.Instance.SignupAsync(email, Password, DeviceLabel.Current);
+        var login = await APIClient.Instance.LoginAsync(email, Password, DeviceLabel.Current);
+        AuthStore.Instance.SignIn(login.SessionToken, login.AccountId, email);
+        return email;
+    }
+
+    [Fact]
+    public async Task SignUpSignInAndTheFreeClaimBringsTheSubscription()
+    {
+        await SignUpAndInAsync();
+        Assert.True(AuthStore.Instance.IsSignedIn);
+        var store = SubscriptionStore.Instance;
+
+        // A new account has nothing: the refresh starts the free claim, which refreshes again.
+        await store.RefreshAsync();
+        for (var i = 0; i < 100 && (store.IsClaiming || store.IsRefreshing || !store.HasSubscription); i++)
+            await Task.Delay(100);
+
+        var sub = await APIClient.Instance.SubAsync();
+        Assert.True(store.HasSubscription);
+        Assert.Equal("free", store.Subscription!.PlanType);
+        Assert.NotEmpty(sub.Servers);
+        Assert.Equal(sub.Servers.Count, store.Servers.Count);
+        Assert.Equal(sub.UserUuid, AuthStore.Instance.UserUuid);
+        Assert.Null(store.LastErrorCode);
+    }
+
+    [Fact]
+    public async Task PaylinkGivesAnAllowedOrderPageAndLeavesTheAccountUnpaid()
+    {
+        await SignUpAndInAsync();
+
+        var link = await APIClient.Instance.PaylinkAsync("month", "en");
+
+        Assert.True(ExternalLinks.IsAllowed(link.Url));
+        Assert.Null((await APIClient.Instance.MeAsync()).Subscription);
+    }
+
+    [Fact]
+    public async Task TelemetryReachesTheControlPlaneUnderTheSession()
+    {
+        await SignUpAndInAsync();
+        var marker = Guid.NewGuid().ToString("N");
+        // The outbox as Telemetry builds it, minus the process gate that keeps test hosts quiet.
+        var outbox = new TelemetryOutbox(new TelemetryQueueFileStore(Path.Combine(StartPath.Root, marker + ".json")),
+            new HttpTelemetryTransport(ControlPlaneHttp.CreateHandler(), AuthStore.Instance.GetCurrentToken),
+            new SystemClock(), new SystemScheduler(), () => ControlPlane.HostPool(), () => 2, false);
+
+        outbox.Enqueue(TelemetryEnvelope.Build(new TelemetryEvent { Type = "app.launch", ServerName = marker }, 0, null));
+        await outbox.FlushNowAsync();
+
+        Assert.Equal(0, outbox.Count);
+        using var http = new HttpClient();
+        var kept = JsonNode.Parse(await http.GetStringAsync(Url + "/__standin/telemetry"))!.AsArray();
+        var mine = Assert.Single(kept, t => (string?)t!["event"]!["server_name"] == marker);
+        Assert.Equal(AuthStore.Instance.AccountId, (long?)mine!["account_id"]);
+    }
+
+    [Fact]
+    public async Task Unauthorized401SignsOutOnlyTheSessionItWasSentWith()
+    {
+        var email = await SignUpAndInAsync();
+
+        // Sign-in is not authenticated: a wrong password leaves the stored session alone.
+        var wrong = await Assert.ThrowsAsync<APIException>(
+            () => APIClient.Instance.LoginAsync(email, "not-the-password", DeviceLabel.Current));
+        Assert.Equal("error.invalid_credentials", wrong.ErrorKey);
+        Assert.True(AuthStore.Instance.IsSignedIn);
+
+        // A session the server does not know ends with the token-expired sign-out.
+        AuthStore.Instance.SignIn("not-a-session", AuthStore.Instance.AccountId, email);
+        var expired = await Assert.ThrowsAsync<APIException>(() => APIClient.Instance.MeAsync());
+        Assert.Equal("error.session_expired", expired.ErrorKey);
+        Assert.False(AuthStore.Instance.IsSignedIn);
+        Assert.Equal(SignOutReason.TokenExpired, AuthStore.Instance.LastSignOutReason);
+    }
+}
