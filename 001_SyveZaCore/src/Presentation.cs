@@ -17,7 +17,7 @@ public static class HomeLines
     // Error codes and localization keys shared with the platforms.
     public const string NoSubscriptionCode = "no_subscription";
     /// <summary>
-    /// Only sets IsDeviceLimit on error lines; it never changes which line is chosen.
+    /// Only sets ShowManageDevices on error lines; it never changes which line is chosen.
     /// </summary>
     public const string DeviceLimitCode = "device_limit_exceeded";
     public const string NoSubscriptionKey = "connect.no_subscription";

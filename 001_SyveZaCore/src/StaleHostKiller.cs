@@ -19,6 +19,7 @@ public sealed class StaleHostKiller : IStaleHostKiller
 
     public async Task KillStaleAsync(int? spareProcessId, CancellationToken ct)
     {
+        using var cap = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var exits = new List<Task>();
         foreach (var process in Process.GetProcesses())
         {
@@ -31,7 +32,7 @@ public sealed class StaleHostKiller : IStaleHostKiller
                     continue;
                 }
                 process.Kill(entireProcessTree: true);
-                exits.Add(WaitExitAsync(process, ct));
+                exits.Add(WaitExitAsync(process, cap.Token));
             }
             // A process that is gone, or whose image cannot be read, is not a host this UI can end.
             catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
@@ -39,7 +40,6 @@ public sealed class StaleHostKiller : IStaleHostKiller
                 process.Dispose();
             }
         }
-        using var cap = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cap.CancelAfter(HostTimeouts.StaleKillWait);
         try { await Task.WhenAll(exits).WaitAsync(cap.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }

@@ -183,7 +183,7 @@ internal static class Program
         public Stopwatch Clock { get; } = Stopwatch.StartNew();
         public CancellationTokenSource Cts { get; } = new();
         public Socket? Sock;
-        public bool Serving, Marked, Ipv6 = true;
+        public bool Marked, Ipv6 = true;
         public long EngineStartMs, ServingMs;
         public int Mtu;
     }
@@ -286,7 +286,6 @@ internal static class Program
             var (win, dial) = (lanes[winner], outcomes[winner]!);
             s.Sock = dial.Sock;
             EmitPhase(s, "handshake_ok");
-            s.Serving = true;
             s.ServingMs = s.Clock.ElapsedMilliseconds;
             EmitPhase(s, "serving");
             // The proof is the TCP connect itself; with proof_gate off no proof is claimed.
@@ -546,7 +545,7 @@ internal static class Program
             return;
         }
         Session? own;
-        lock (Gate) own = current is { Serving: true } c ? c : null;
+        lock (Gate) own = current is { Sock: not null } c ? c : null;
         int rank4 = 0, rank6 = 0;
         string? win4 = null, win6 = null;
         var ifaces = new JsonArray();

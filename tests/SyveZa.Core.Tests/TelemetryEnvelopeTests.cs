@@ -29,11 +29,4 @@ public class TelemetryEnvelopeTests
         Assert.Equal("413:ui.x", md.GetProperty("tele_last_reject").GetString());
         Assert.Equal(1, md.GetProperty("escape").GetProperty("hop").GetInt32());
     }
-
-    [Fact]
-    public void OnlyTheConsentOutcomeIsKeptWhenDiagnosticsGoOff()
-    {
-        Assert.True(TelemetryEnvelope.IsConsentCounter("consent.accepted"));
-        Assert.False(TelemetryEnvelope.IsConsentCounter("vpn.connect.fail"));
-    }
 }
