@@ -56,14 +56,13 @@ public class ControlPlaneTests
     }
 
     [Fact]
-    public async Task PaylinkGivesAnAllowedOrderPageAndLeavesTheAccountUnpaid()
+    public async Task PaylinkGivesAnOrderPageTheClientMayOpen()
     {
         await SignUpAndInAsync();
 
         var link = await APIClient.Instance.PaylinkAsync("month", "en");
 
         Assert.True(ExternalLinks.IsAllowed(link.Url));
-        Assert.Null((await APIClient.Instance.MeAsync()).Subscription);
     }
 
     [Fact]

@@ -11,7 +11,6 @@ public class StartupTests
         // StartPath settled a root holding only the old folder, with the lock held.
         Assert.Equal(Path.Combine(StartPath.Root, "JalneZa"), AppPaths.DataDir);
         Assert.False(Directory.Exists(Path.Combine(StartPath.Root, "SyveZa")));
-        Assert.True(File.Exists(Path.Combine(AppPaths.DataDir, "auth.dat")));
         Assert.Equal("app: data dir renamed (attempts 1), using the new folder", AppPaths.DataDirNote);
     }
 

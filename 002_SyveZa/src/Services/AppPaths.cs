@@ -10,8 +10,8 @@ namespace SyveZa.Services;
 /// </summary>
 public static class AppPaths
 {
-    private const string NewName = "JalneZa";
-    private const string OldName = "SyveZa";
+    internal const string NewName = "JalneZa";
+    internal const string OldName = "SyveZa";
 
     private static readonly DataDirSlot Slot = new(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), NewName, OldName, new RealDataDirFs());

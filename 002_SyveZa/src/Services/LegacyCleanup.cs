@@ -17,9 +17,9 @@ internal static class LegacyCleanup
     {
         var dataDir = AppPaths.DataDir;
         var parent = Path.GetDirectoryName(dataDir);
-        if (string.IsNullOrEmpty(parent) || !string.Equals(Path.GetFileName(dataDir), "JalneZa", StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(parent) || !string.Equals(Path.GetFileName(dataDir), AppPaths.NewName, StringComparison.Ordinal))
             return;
-        var oldDir = Path.Combine(parent, "SyveZa");
+        var oldDir = Path.Combine(parent, AppPaths.OldName);
         if (!Directory.Exists(oldDir)) return;
 
         int removed = 0;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using Microsoft.UI.Dispatching;
 using Sentry;
 using SyveZa.Core;
@@ -10,12 +9,6 @@ namespace SyveZa.Services;
 // child process) and the orchestrator over the supervisor, built once at app start.
 public partial class TunnelManager
 {
-	// Host stderr goes to its own "host" log family next to the app log, with the app log's sizes.
-	private const long HostLogFileBytes = 4L << 20;
-	private const long HostLogDirCapBytes = 16L << 20;
-	private static readonly object HostLogGate = new();
-	private static LogFiles? _hostLog;
-
 	public void StartHost()
 	{
 		lock (_startGate)
@@ -23,7 +16,7 @@ public partial class TunnelManager
 			if (_supervisor is not null) return;
 			_ui = DispatcherQueue.GetForCurrentThread();
 			string hostPath = Path.Combine(AppContext.BaseDirectory, HostExeRelativePath);
-			var sink = new AppHostLogSink(AppLog.Info, HostLine,
+			var sink = new AppHostLogSink(AppLog.Info, AppLog.Host,
 				(message, tags) => CrashReporter.CaptureMessage(message, tags, SentryLevel.Warning), CurrentHostInfo);
 			ServiceForm? form = HostFormChoice.IsService
 				? new ServiceForm(new ServiceHostLauncher(new PipeNative(), sink, Clock))
@@ -31,7 +24,7 @@ public partial class TunnelManager
 			StartHost(new HostProcessLauncher(hostPath, Path.GetDirectoryName(hostPath) ?? AppContext.BaseDirectory, sink),
 				new StaleHostKiller(hostPath), sink, form);
 			AttachSessionSwitch();
-			_sessionEnding.Attach(_ => SystemCloseAsync());
+			_sessionEnding.Attach(_ => SessionCleanup.SystemExitAsync());
 		}
 		SubscriptionStore.Instance.StartCadence();
 	}
@@ -125,7 +118,7 @@ public partial class TunnelManager
 	private static RoutingInputs RoutingNow() => new(
 		RoutingSettings.ParseMode(AppSettings.GetString(RoutingSettings.ModeKey)),
 		RoutingSettings.ParseCountry(AppSettings.GetString(RoutingSettings.CountryKey)),
-		Localization.Instance.CodeForCurrent is { Length: > 0 } code ? code : CultureInfo.CurrentUICulture.Name,
+		CultureInfo.CurrentUICulture.Name,
 		TimeZoneInfo.Local.Id,
 		RegionInfo.CurrentRegion.TwoLetterISORegionName,
 		null,
@@ -136,23 +129,5 @@ public partial class TunnelManager
 	{
 		string path = Path.Combine(AppContext.BaseDirectory, RulePackCatalog.DirectoryName, RulePackCatalog.FileName(country));
 		return File.Exists(path) ? path : null;
-	}
-
-	private static void HostLine(string text)
-	{
-		try
-		{
-			var now = DateTimeOffset.Now;
-			var record = Encoding.UTF8.GetBytes(AppLog.FormatLine(now, "INFO ", AppLog.Redact(text, false)));
-			lock (HostLogGate)
-			{
-				_hostLog ??= new LogFiles(AppLog.Dir, HostLogDirCapBytes);
-				_hostLog.Append("host", HostLogFileBytes, record, now);
-			}
-		}
-		catch
-		{
-			// Like the app log, a host line that cannot be written is dropped.
-		}
 	}
 }
