@@ -37,7 +37,7 @@ public sealed class ConnectOrchestratorTests : IAsyncDisposable
     {
         var flags = WindowsFlags.Shared;
         var store = new SelectionStore(time);
-        var history = new ConnectHistory(new NullSink(), time);
+        var history = new ConnectHistory(new NullTelemetry(), time);
         var credentials = new CredentialStore(new MemoryVault(), () => time.UtcNow);
         credentials.SignIn("session", 7, "user@test");
         credentials.TryStoreCredentials("session", "11111111-2222-3333-4444-555555555555", null);
@@ -314,34 +314,9 @@ public sealed class ConnectOrchestratorTests : IAsyncDisposable
         }
     }
 
-    private sealed class MemoryVault : ICredentialVault
-    {
-        private byte[]? stored;
-        public byte[]? Read() => stored;
-        public void Write(byte[] plaintext) => stored = plaintext;
-        public void Delete() => stored = null;
-    }
-
-    private sealed class NullSink : ITelemetrySink
-    {
-        public void Log(TelemetryRecord record) { }
-    }
-
     private sealed class NoExtras : IConnectExtras
     {
         public IReadOnlyList<string> ProbeAnchors() => [];
         public IReadOnlyList<string> BaselineHosts() => [];
-    }
-
-    private sealed class NoRefresh : ICredentialRefresher
-    {
-        public Task<bool> RefreshAsync(CancellationToken ct) => Task.FromResult(false);
-    }
-
-    /// <summary>The clock probe is never reached for these lines (no signed hy2 fields).</summary>
-    private sealed class NoNetwork : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            throw new InvalidOperationException("no network in tests");
     }
 }

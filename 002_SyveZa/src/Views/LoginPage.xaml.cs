@@ -108,7 +108,7 @@ namespace SyveZa.Views
 
         private void Forgot_Click(object sender, RoutedEventArgs e)
         {
-            const string baseUrl = "https://vpn-service.example/login.html";
+            const string baseUrl = "https://" + ExternalLinks.AllowedHost + "/login.html";
             var email = EmailBox.Text.Trim();
             ExternalLinks.Open(string.IsNullOrEmpty(email) || !email.Contains('@')
                 ? baseUrl + "#forgot"
