@@ -56,13 +56,21 @@ public class ControlPlaneTests
     }
 
     [Fact]
-    public async Task PaylinkGivesAnOrderPageTheClientMayOpen()
+    public async Task PaylinkGivesAnOrderPageAndAPaidOrderBringsThePlan()
     {
         await SignUpAndInAsync();
+        var store = SubscriptionStore.Instance;
 
         var link = await APIClient.Instance.PaylinkAsync("month", "en");
-
         Assert.True(ExternalLinks.IsAllowed(link.Url));
+
+        // The test's own call, a route of the stand-in alone, marks the order paid.
+        var code = System.Web.HttpUtility.ParseQueryString(new Uri(link.Url).Query)["code"];
+        using var http = new HttpClient();
+        (await http.PostAsync(Url + "/__standin/orders/" + code + "/pay", null)).EnsureSuccessStatusCode();
+        await store.RefreshAsync();
+        Assert.Equal("monthly", store.Info?.PlanType);
+        Assert.Equal("monthly", store.Subscription?.PlanType);
     }
 
     [Fact]
