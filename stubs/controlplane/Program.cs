@@ -5,8 +5,8 @@
 // repo. The routes and shapes are written from the client's own callers and decoders: APIClient.cs,
 // SubscriptionStore.cs, DeviceStore (DeviceLabel.cs), the telemetry outbox, and the core decoders
 // MeDecode, StrictDecode, DeviceDecode and FreeActivateDecode.
-// All state is in memory and is lost on exit. Servers, plans, redeem codes, knobs and a few seed
-// accounts come from data.json next to this file.
+// All state is in memory and is lost on exit. Servers, plans, releases, redeem codes, knobs and a
+// few seed accounts come from data.json next to this file.
 //
 // Start:   dotnet run --project stubs/controlplane -- --urls https://localhost:8443
 // TLS:     stubs/controlplane/trust-cert.sh makes a local CA and a localhost certificate, trusts the
@@ -237,6 +237,15 @@ app.MapGet("/api/v2/plans", () =>
             ["methods_notice"] = S.Data["methods_notice"]?.DeepClone(),
             ["plans"] = S.Plans.DeepClone(),
         });
+});
+
+// The latest release of the platform the request names, from data.json's update block.
+app.MapGet("/api/v2/update", (string? platform) =>
+{
+    lock (S.Gate)
+        return platform != null && S.Data["update"]?[platform] is JsonObject release
+            ? Results.Json(release.DeepClone())
+            : Err(404, "unknown_platform");
 });
 
 app.MapPost("/api/v2/paylink", async (HttpContext ctx) =>

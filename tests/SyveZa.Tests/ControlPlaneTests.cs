@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SyveZa.Core;
@@ -71,6 +75,50 @@ public class ControlPlaneTests
         await store.RefreshAsync();
         Assert.Equal("monthly", store.Info?.PlanType);
         Assert.Equal("monthly", store.Subscription?.PlanType);
+    }
+
+    [Fact]
+    public async Task UpdateCheckOffersANewerReleaseAndNothingWhenNoneIsNewer()
+    {
+        // data.json's release for this machine's platform is newer than the running app, and the
+        // running app is below its min_version.
+        await UpdateChecker.Instance.CheckAsync();
+        Assert.Equal(new UpdateChecker.UpdateInfo("1.1.0", true), UpdateChecker.Instance.Info);
+
+        // A stand-in of the test's own whose releases are the running version offers nothing.
+        var dir = typeof(ControlPlaneTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "ControlPlaneStandInDir").Value!;
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "data.json")))!;
+        foreach (var (_, release) in data["update"]!.AsObject()) release!["version"] = Telemetry.AppVersion;
+        var dataFile = Path.Combine(StartPath.Root, "update-data.json");
+        File.WriteAllText(dataFile, data.ToJsonString());
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = "https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var standIn = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            ArgumentList = { Path.Combine(dir, "ControlPlane.dll"), "--urls", url, "--data", dataFile },
+            RedirectStandardOutput = true,
+        })!;
+        try
+        {
+            using var http = new HttpClient();
+            for (var i = 0; i < 100; i++)
+            {
+                try { (await http.GetAsync(url + "/api/v2/config")).EnsureSuccessStatusCode(); break; }
+                catch (HttpRequestException) { await Task.Delay(100); }
+            }
+            AppSettings.SetString("ns.controlPlane.learnedHosts", JsonSerializer.Serialize(new[] { url }));
+            AppSettings.SetString("ns.controlPlane.lastGoodHost", url);
+
+            await UpdateChecker.Instance.CheckAsync();
+            Assert.Null(UpdateChecker.Instance.Info);
+        }
+        finally
+        {
+            standIn.Kill();
+        }
     }
 
     [Fact]

@@ -98,6 +98,11 @@ public class APIClient
 
     public Task<PlansResponse> PlansAsync() => Get<PlansResponse>("plans", requireAuth: false);
 
+    /// <summary>The latest release for an <see cref="UpdateArch.PlatformId"/> key; 404 when the
+    /// platform has none.</summary>
+    public Task<UpdateRelease> UpdateAsync(string platform)
+        => Get<UpdateRelease>("update?platform=" + Uri.EscapeDataString(platform), requireAuth: false);
+
     public Task<PaylinkResponse> PaylinkAsync(string plan, string? lang = null)
         => PostJson<PaylinkRequest, PaylinkResponse>("paylink", new PaylinkRequest(plan, lang));
 
@@ -380,6 +385,17 @@ class ApiErrorResponse
     [JsonPropertyName("error")] public string? Error { get; set; }
     [JsonPropertyName("used")] public int? Used { get; set; }
     [JsonPropertyName("max")] public int? Max { get; set; }
+}
+
+/// <summary>
+/// The latest release of one platform, e.g. {"version":"1.2.0","min_version":"1.0.0","url":"https://…"}:
+/// below min_version the update is forced, and url is its download page.
+/// </summary>
+public class UpdateRelease
+{
+    [JsonPropertyName("version")] public string? Version { get; set; }
+    [JsonPropertyName("min_version")] public string? MinVersion { get; set; }
+    [JsonPropertyName("url")] public string? Url { get; set; }
 }
 
 /// <summary>Carries an i18n key string, so UserMessage() can resolve to a clean

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using SyveZa.Core;
 
 namespace SyveZa.Services;
 
@@ -9,8 +12,8 @@ namespace SyveZa.Services;
 /// none or the user dismissed it.
 /// </summary>
 /// <remarks>
-/// This client carries no update endpoint or download address, so the check is a stand-in that
-/// always reports no update: <see cref="Info"/> stays null and the bar never opens.
+/// The check asks the control plane for the latest release of this machine's package
+/// (<see cref="UpdateArch.PlatformId"/>); the download is its page on the account host.
 /// </remarks>
 internal sealed partial class UpdateChecker : ObservableObject
 {
@@ -22,21 +25,63 @@ internal sealed partial class UpdateChecker : ObservableObject
 
     [ObservableProperty] private UpdateInfo? _info;
 
+    /// <summary>The download page of the release last offered.</summary>
+    private string? _url;
+
     private UpdateChecker()
     {
     }
 
-    /// <summary>Stand-in check: nothing to ask, so no update is reported.</summary>
-    public Task CheckAsync()
+    /// <summary>Asks for the latest release of this machine's package. A newer one than the
+    /// running app sets <see cref="Info"/>; a failed call leaves it as it was.</summary>
+    public async Task CheckAsync()
     {
-        AppLog.Info("update: no update source, check skipped");
-        return Task.CompletedTask;
+        // As with the control-plane warm-up, offline smoke makes no request.
+        if (AppPaths.OfflineSmoke)
+        {
+            AppLog.Info("update: check skipped (offline smoke)");
+            return;
+        }
+        var processArch = RuntimeInformation.ProcessArchitecture;
+        var pick = UpdateArch.Pick(NativeMachine(), processArch);
+        if (UpdateArch.PlatformId(pick, processArch) is not { } platform)
+        {
+            AppLog.Info($"update: no package for {TelemetryArch.Name(processArch)}, check skipped");
+            return;
+        }
+        try
+        {
+            var latest = await APIClient.Instance.UpdateAsync(platform);
+            var running = Version.Parse(Telemetry.AppVersion);
+            var newer = Version.TryParse(latest.Version, out var offered) && offered > running;
+            _url = newer ? latest.Url : null;
+            Info = newer
+                ? new UpdateInfo(latest.Version!, Version.TryParse(latest.MinVersion, out var min) && running < min)
+                : null;
+            AppLog.Info($"update: {platform} latest {latest.Version}, running {Telemetry.AppVersion}");
+        }
+        catch (APIException ex) when (ex.StatusCode == 404)
+        {
+            // The control plane has no release for this platform.
+            _url = null;
+            Info = null;
+            AppLog.Info($"update: no release for {platform}");
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("update: check failed (" + AppLog.Describe(ex, false) + ")");
+        }
     }
 
-    /// <summary>No download address is known; the request is only logged.</summary>
+    /// <summary>Opens the offered release's download page; with nothing offered, nothing opens.</summary>
     public void StartDownload()
     {
-        AppLog.Info("update: download requested, no update source");
+        if (_url == null)
+        {
+            AppLog.Info("update: download requested, nothing offered");
+            return;
+        }
+        ExternalLinks.Open(_url);
     }
 
     /// <summary>Hides the offered update until the next check. The bar offers no close
@@ -45,4 +90,22 @@ internal sealed partial class UpdateChecker : ObservableObject
     {
         Info = null;
     }
+
+    /// <summary>The native machine (IMAGE_FILE_MACHINE_*), or null where it can't be read.</summary>
+    private static ushort? NativeMachine()
+    {
+        if (!OperatingSystem.IsWindows()) return null;
+        try
+        {
+            using var self = Process.GetCurrentProcess();
+            return IsWow64Process2(self.Handle, out _, out var native) ? native : null;
+        }
+        catch (EntryPointNotFoundException)
+        {
+            return null;
+        }
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool IsWow64Process2(IntPtr process, out ushort processMachine, out ushort nativeMachine);
 }
