@@ -39,6 +39,7 @@ partial class SettingsPage
     private global::Microsoft.UI.Xaml.Controls.TextBlock RoutingNote;
     private global::Microsoft.UI.Xaml.Controls.TextBlock RegionHeader;
     private global::Microsoft.UI.Xaml.Controls.ComboBox RegionCombo;
+    private global::Microsoft.UI.Xaml.Controls.TextBlock RegionDetectedText;
     private global::Microsoft.UI.Xaml.Controls.TextBlock RegionNote;
     private global::Microsoft.UI.Xaml.Controls.StackPanel ReconnectPanel;
     private global::Microsoft.UI.Xaml.Controls.TextBlock ReconnectText;
@@ -47,6 +48,11 @@ partial class SettingsPage
     private global::Microsoft.UI.Xaml.Controls.RadioButton ThemeSystemRadio;
     private global::Microsoft.UI.Xaml.Controls.RadioButton ThemeLightRadio;
     private global::Microsoft.UI.Xaml.Controls.RadioButton ThemeDarkRadio;
+    private global::Microsoft.UI.Xaml.Controls.TextBlock LanguageHeader;
+    private global::Microsoft.UI.Xaml.Controls.RadioButton LanguageSystemRadio;
+    private global::Microsoft.UI.Xaml.Controls.RadioButton LanguageEnRadio;
+    private global::Microsoft.UI.Xaml.Controls.RadioButton LanguageZhRadio;
+    private global::Microsoft.UI.Xaml.Controls.TextBlock LanguageNote;
     private global::Microsoft.UI.Xaml.Controls.TextBlock AdvancedHeader;
     private global::Microsoft.UI.Xaml.Controls.ToggleSwitch DiagnosticsToggle;
     private global::Microsoft.UI.Xaml.Controls.TextBlock DiagnosticsSub;

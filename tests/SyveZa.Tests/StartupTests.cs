@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Text.Json;
 using SyveZa.Services;
+using AppLanguage = SyveZa.Localization.AppLanguage;
 
 namespace SyveZa.Tests;
 
@@ -12,6 +14,20 @@ public class StartupTests
         Assert.Equal(Path.Combine(StartPath.Root, "JalneZa"), AppPaths.DataDir);
         Assert.False(Directory.Exists(Path.Combine(StartPath.Root, "SyveZa")));
         Assert.Equal("app: data dir renamed (attempts 1), using the new folder", AppPaths.DataDirNote);
+    }
+
+    [Fact]
+    public void StoredLanguageChoiceDecidesOverTheWindowsCulture()
+    {
+        var chosen = Localization.Load("zh-Hans", new CultureInfo("en-US"));
+        Assert.Equal(AppLanguage.ZhHans, chosen.Current);
+        Assert.Equal("zh-Hans", chosen.CodeForCurrent);
+
+        // None stored, or "system", follows the culture and leaves the language override empty.
+        var following = Localization.Load(null, new CultureInfo("zh-CN"));
+        Assert.Equal(AppLanguage.ZhHans, following.Current);
+        Assert.Equal("", following.CodeForCurrent);
+        Assert.Equal(AppLanguage.En, Localization.Load("system", new CultureInfo("en-US")).Current);
     }
 
     [Fact]

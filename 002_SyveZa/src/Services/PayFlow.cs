@@ -51,7 +51,7 @@ internal sealed class PayFlow
         if (_smoke is not null) return;
         // Signed out there is no session to pay for.
         if (AuthStore.Instance.GetCurrentToken() is not { } token) return;
-        Run(_core.OnTap(plan, Localization.Instance.CodeForCurrent, token,
+        Run(_core.OnTap(plan, Localization.Tag(Localization.Instance.Current), token,
             new PayTapInfo(secs, selects), DateTime.UtcNow));
     }
 

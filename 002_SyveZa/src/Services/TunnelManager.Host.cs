@@ -115,6 +115,9 @@ public partial class TunnelManager
 		deviceId.Length >= 16 && ulong.TryParse(deviceId.AsSpan(0, 16), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out ulong seed)
 			? seed : null;
 
+	/// <summary>The country the routing decision resolves from the inputs the decider is given now.</summary>
+	internal static CountryResolution ResolvedCountry() => RoutingDecider.Resolve(RoutingNow(), WindowsFlags.Shared, Clock.UtcNow);
+
 	private static RoutingInputs RoutingNow() => new(
 		RoutingSettings.ParseMode(AppSettings.GetString(RoutingSettings.ModeKey)),
 		RoutingSettings.ParseCountry(AppSettings.GetString(RoutingSettings.CountryKey)),

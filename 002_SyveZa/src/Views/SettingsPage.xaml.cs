@@ -16,8 +16,8 @@ namespace SyveZa.Views;
 
 /// <summary>
 /// Settings: the account (plan line, sign out, delete), its devices, a redeem code, routing mode
-/// and region, the theme, diagnostics sharing with the logs and the diagnostics export, and the
-/// about links. Each row calls the service that owns it.
+/// and region, the theme, the language, diagnostics sharing with the logs and the diagnostics
+/// export, and the about links. Each row calls the service that owns it.
 /// </summary>
 public sealed partial class SettingsPage : Page
 {
@@ -47,7 +47,8 @@ public sealed partial class SettingsPage : Page
         RoutingHeader.Text = Localization.T("settings.section.routing");
         SmartRadio.Content = Localization.T("settings.routing.smart");
         GlobalRadio.Content = Localization.T("settings.routing.global");
-        RegionHeader.Text = Localization.T("settings.region");
+        RegionHeader.Text = Localization.T("settings.section.region");
+        RegionCombo.Header = Localization.T("settings.region");
         RegionNote.Text = Localization.T("settings.region.note");
         ReconnectText.Text = Localization.T("settings.routing.needs_reconnect");
         ReconnectBtn.Content = Localization.T("settings.routing.reconnect_now");
@@ -55,6 +56,9 @@ public sealed partial class SettingsPage : Page
         ThemeSystemRadio.Content = Localization.T("settings.theme.system");
         ThemeLightRadio.Content = Localization.T("settings.theme.light");
         ThemeDarkRadio.Content = Localization.T("settings.theme.dark");
+        LanguageHeader.Text = Localization.T("settings.section.language");
+        LanguageSystemRadio.Content = Localization.T("settings.theme.system");
+        LanguageNote.Text = Localization.T("settings.restart_required");
         AdvancedHeader.Text = Localization.T("settings.section.advanced");
         DiagnosticsToggle.Header = Localization.T("settings.diagnostics");
         DiagnosticsToggle.OnContent = Localization.T("settings.diagnostics.on");
@@ -90,6 +94,13 @@ public sealed partial class SettingsPage : Page
             ThemePrefs.AppTheme.Dark => ThemeDarkRadio,
             _ => ThemeSystemRadio,
         }).IsChecked = true;
+        (Localization.StoredChoice switch
+        {
+            Localization.AppLanguage.En => LanguageEnRadio,
+            Localization.AppLanguage.ZhHans => LanguageZhRadio,
+            _ => LanguageSystemRadio,
+        }).IsChecked = true;
+        RenderLanguage();
         DiagnosticsToggle.IsOn = DiagnosticsPreference.Enabled;
 
         Loaded += OnLoaded;
@@ -276,11 +287,23 @@ public sealed partial class SettingsPage : Page
     }
 
     // ================================================================ redeem
-    private async void Redeem_Click(object sender, RoutedEventArgs e)
+    /// <summary>The code is normalised as it is typed; only a complete code can be redeemed.</summary>
+    private void RedeemBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         var code = RedeemCode.Normalize(RedeemBox.Text);
-        if (code.Length == 0) return;
-        RedeemBox.Text = code;
+        if (code != RedeemBox.Text)
+        {
+            RedeemBox.Text = code;
+            RedeemBox.SelectionStart = code.Length;
+        }
+        RedeemBtn.IsEnabled = IsRedeemable(code);
+    }
+
+    private static bool IsRedeemable(string code) => RedeemCode.HasValidPrefix(code) && RedeemCode.IsComplete(code);
+
+    private async void Redeem_Click(object sender, RoutedEventArgs e)
+    {
+        var code = RedeemBox.Text;
         RedeemBtn.IsEnabled = false;
         RedeemOkText.Visibility = Visibility.Collapsed;
         RedeemErrorText.Visibility = Visibility.Collapsed;
@@ -296,7 +319,7 @@ public sealed partial class SettingsPage : Page
             RedeemErrorText.Text = ex is APIException a ? a.UserMessage() : Localization.T("error.unexpected");
             RedeemErrorText.Visibility = Visibility.Visible;
         }
-        finally { RedeemBtn.IsEnabled = true; }
+        finally { RedeemBtn.IsEnabled = IsRedeemable(RedeemBox.Text); }
     }
 
     // ================================================================ routing
@@ -312,11 +335,17 @@ public sealed partial class SettingsPage : Page
     private RoutingCountrySetting SelectedCountry =>
         (RegionCombo.SelectedItem as ComboBoxItem)?.Tag is RoutingCountrySetting c ? c : RoutingCountrySetting.Auto;
 
-    /// <summary>The mode's note, and the reconnect offer while the tunnel runs on older settings.</summary>
+    /// <summary>The mode's note, the detected country under Auto, and the reconnect offer while
+    /// the tunnel runs on older settings.</summary>
     private void RenderRouting()
     {
         RoutingNote.Text = Localization.T(SelectedMode == RoutingModeSetting.Global
             ? "settings.routing.global.note" : "settings.routing.smart.note");
+        var auto = SelectedCountry == RoutingCountrySetting.Auto;
+        if (auto)
+            RegionDetectedText.Text = string.Format(Localization.T("settings.region.detected"), Localization.T(
+                "settings.region." + CountryResolver.Tag(TunnelManager.ResolvedCountry().Country)));
+        RegionDetectedText.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
         ReconnectPanel.Visibility = RoutingReconnectRule.NeedsReconnect(
             TunnelManager.Instance.ActiveRouting, SelectedMode, SelectedCountry)
             ? Visibility.Visible : Visibility.Collapsed;
@@ -354,6 +383,23 @@ public sealed partial class SettingsPage : Page
         ThemePrefs.Instance.SetTheme(theme, (Application.Current as App)?.RootElement);
     }
 
+    // ================================================================ language
+    private void Language_Checked(object sender, RoutedEventArgs e)
+    {
+        Localization.AppLanguage? choice = ReferenceEquals(sender, LanguageEnRadio) ? Localization.AppLanguage.En
+            : ReferenceEquals(sender, LanguageZhRadio) ? Localization.AppLanguage.ZhHans
+            : null;
+        if (choice == Localization.StoredChoice) return;
+        Localization.Choose(choice);
+        AppLog.Info("settings: language " + (choice is { } c ? Localization.Tag(c) : "system"));
+        RenderLanguage();
+    }
+
+    /// <summary>A choice other than the one this run started with applies after a restart.</summary>
+    private void RenderLanguage() =>
+        LanguageNote.Visibility = Localization.StoredChoice != Localization.Instance.Choice
+            ? Visibility.Visible : Visibility.Collapsed;
+
     // ================================================================ diagnostics, logs, export
     private void Diagnostics_Toggled(object sender, RoutedEventArgs e)
     {
@@ -390,8 +436,7 @@ public sealed partial class SettingsPage : Page
             var report = await DiagnosticsExport.BuildAsync(DateTimeOffset.Now, CancellationToken.None);
             var picker = new Windows.Storage.Pickers.FileSavePicker
             {
-                SuggestedFileName = "diagnostics-" + DateTime.Now.ToString("yyyyMMdd-HHmmss",
-                    System.Globalization.CultureInfo.InvariantCulture),
+                SuggestedFileName = Path.GetFileNameWithoutExtension(DiagnosticsReport.FileName(DateTimeOffset.Now)),
             };
             picker.FileTypeChoices.Add("Text", new List<string> { ".txt" });
             // A desktop app's picker needs its owner window.
