@@ -34,8 +34,9 @@ public sealed class StaleHostKiller : IStaleHostKiller
                 process.Kill(entireProcessTree: true);
                 exits.Add(WaitExitAsync(process, cap.Token));
             }
-            // A process that is gone, or whose image cannot be read, is not a host this UI can end.
-            catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
+            // A process that is gone, whose image cannot be read, or part of whose tree cannot be
+            // ended, is not a host this UI can end; the sweep goes on to the next.
+            catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException or AggregateException)
             {
                 process.Dispose();
             }

@@ -51,4 +51,16 @@ public class ShellTests
         Assert.Equal(CloseAction.SlowExit, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: false));
         Assert.Equal(CloseAction.AllowClose, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: true));
     }
+
+    [Fact]
+    public async Task SystemExitDuringASlowExitRunsItsQuickTeardownOnce()
+    {
+        var slow = SessionCleanup.ExitAsync();
+        var system = SessionCleanup.SystemExitAsync();
+        Assert.NotSame(slow, system);
+        // Still one of each per process: later calls join the running ones.
+        Assert.Same(system, SessionCleanup.SystemExitAsync());
+        Assert.Same(slow, SessionCleanup.ExitAsync());
+        await system.WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }

@@ -21,6 +21,7 @@ internal static class SessionCleanup
     private static DispatcherQueue? s_ui;
     private static bool s_signedIn;
     private static Task? s_exit;
+    private static Task? s_systemExit;
 
     /// <summary>Raised on the UI thread once a sign-out has cleared the session's local state.</summary>
     public static event Action? SignOutFinished;
@@ -105,23 +106,27 @@ internal static class SessionCleanup
 
     /// <summary>
     /// The window's exit: drop the tunnel and stop the host, flush telemetry (2 s cap), stop crash
-    /// reporting. A second call joins the exit already running.
+    /// reporting. A second call joins the exit already running, of either kind.
     /// </summary>
-    public static Task ExitAsync() => BeginExit(SlowExitAsync);
+    public static Task ExitAsync()
+    {
+        lock (s_gate) return s_exit ??= SlowExitAsync();
+    }
 
     /// <summary>
     /// Windows is ending the session: the quick teardown (disconnect, close the host pipe, queue the
-    /// app's exit), run off the UI thread so a caller may wait on it there. Joins an exit already
-    /// running.
+    /// app's exit), run off the UI thread so a caller may wait on it there. It runs even while a
+    /// slow exit is under way, whose continuations wait for the UI thread; a second call joins it.
     /// </summary>
-    internal static Task SystemExitAsync() => BeginExit(() => Task.Run(() => TunnelManager.Instance.SystemCloseAsync()));
-
-    private static Task BeginExit(Func<Task> exit)
+    internal static Task SystemExitAsync()
     {
         lock (s_gate)
         {
-            // One exit per process: a later call, of either kind, gets the running one.
-            return s_exit ??= exit();
+            // One exit per process: the quick teardown runs at most once, and a slow exit asked for
+            // after it joins it.
+            s_systemExit ??= Task.Run(() => TunnelManager.Instance.SystemCloseAsync());
+            s_exit ??= s_systemExit;
+            return s_systemExit;
         }
     }
 

@@ -51,7 +51,7 @@ internal static class WindowCloseHook
             case CloseAction.ExitForSystem:
             case CloseAction.CompleteSystemExit:
                 // The process may end as soon as this returns, so the teardown gets its capped wait
-                // here.
+                // here. It is the quick teardown, off the UI thread, even during a slow exit.
                 try
                 {
                     if (!SessionCleanup.SystemExitAsync().Wait(HostTimeouts.SessionEndingWait))

@@ -507,7 +507,8 @@ public sealed partial class PlansPage : Page
     {
         // 遍历 MergedDictionaries 自己按键取，**别用 Application.Current.Resources[key]**
         // —— xaml-only MergedDictionaries 内的 ThemeDictionaries 让 indexer 查找报 ERROR_NOT_FOUND(0x80070490)。
-        string theme = ActualTheme == ElementTheme.Dark ? "Dark" : "Light";
+        // App.xaml keys its dark set Default.
+        string theme = ActualTheme == ElementTheme.Dark ? "Default" : "Light";
         foreach (var md in Application.Current.Resources.MergedDictionaries)
         {
             // Dictionaries with no entry for the current theme are skipped. The first merged
