@@ -21,7 +21,6 @@
 //   GET  /__standin/telemetry           lists the telemetry events kept so far.
 
 using System.Buffers.Text;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -60,8 +59,8 @@ app.Use(async (ctx, next) =>
     app.Logger.LogInformation("{Method} {Path}{Query} -> {Status}", ctx.Request.Method, ctx.Request.Path, ctx.Request.QueryString, ctx.Response.StatusCode);
 });
 
-// The clock probe reads the Date header of a plain request to the host.
-app.MapMethods("/", ["GET", "HEAD"], () => Results.NoContent());
+// The clock probe reads the Date header of a HEAD request to the host.
+app.MapMethods("/", ["HEAD"], () => Results.NoContent());
 
 app.MapGet("/api/v2/config", (HttpContext ctx) => Results.Json(new
 {
@@ -119,11 +118,7 @@ app.MapGet("/api/v2/me", (HttpContext ctx) =>
     lock (S.Gate)
     {
         if (S.Auth(ctx, out var fail) is not { } acc) return fail!;
-        var me = new JsonObject
-        {
-            ["account"] = new JsonObject { ["id"] = acc.Id, ["email"] = acc.Email, ["trial7_used"] = acc.Trial7Used },
-            ["subscription"] = S.InfoJson(acc),
-        };
+        var me = S.MeJson(acc);
         // Inline: the full payload comes along when the plan is usable, so no second round trip.
         if (ctx.Request.Query["inline"] == "1" && S.Entitled(acc) && S.Servers.Count > 0)
         {
@@ -219,11 +214,17 @@ app.MapPost("/api/v2/free/activate", (HttpContext ctx) =>
     {
         if (S.Auth(ctx, out var fail) is not { } acc) return fail!;
         if (!S.FreeEnabled) return Results.Json(new { ok = false, outcome = "disabled" });
-        if (acc.FreeClaimed || acc.Sub != null) return Results.Json(new { ok = false, outcome = "already_claimed" });
-        acc.FreeClaimed = true;
-        var now = State.Now;
-        acc.Sub = new Sub("free", now + S.FreeDays * 86400L, now + (S.FreeDays + S.GraceDays) * 86400L, S.FreeMaxDevices, IsFree: true);
-        return Results.Json(new { ok = true, outcome = "granted" });
+        var granted = !acc.FreeClaimed && acc.Sub == null;
+        if (granted)
+        {
+            acc.FreeClaimed = true;
+            var now = State.Now;
+            acc.Sub = new Sub("free", now + S.FreeDays * 86400L, now + (S.FreeDays + S.GraceDays) * 86400L, S.FreeMaxDevices, IsFree: true);
+        }
+        // The account as GET me and me/sub give it; sub only when me/sub would answer with it.
+        var reply = new JsonObject { ["ok"] = granted, ["outcome"] = granted ? "granted" : "already_claimed", ["me"] = S.MeJson(acc) };
+        if (S.Entitled(acc) && S.Servers.Count > 0 && S.DeviceLimit(ctx, acc) is null) reply["sub"] = S.SubJson(ctx, acc);
+        return Results.Json(reply);
     }
 });
 
@@ -342,12 +343,11 @@ static async Task<JsonNode?> ReadJson(HttpContext ctx)
     catch (JsonException) { return null; }
 }
 
-// The body, gunzipped when sent with Content-Encoding: gzip; null past 512 KiB decompressed.
+// The body; null past 512 KiB.
 static async Task<byte[]?> ReadBody(HttpContext ctx)
 {
     const int Max = 512 * 1024;
-    var input = ctx.Request.Headers.ContentEncoding.ToString().Contains("gzip", StringComparison.OrdinalIgnoreCase)
-        ? new GZipStream(ctx.Request.Body, CompressionMode.Decompress) : ctx.Request.Body;
+    var input = ctx.Request.Body;
     var buffer = new MemoryStream();
     var chunk = new byte[16 * 1024];
     int n;
@@ -554,6 +554,13 @@ namespace ControlPlaneStandIn
             Now < s.ExpiresAt ? "active" : Now < s.GraceUntil ? "grace" : "expired";
 
         public bool Entitled(Account acc) => acc.Sub is { } s && StateOf(s) != "expired";
+
+        /// <summary>The GET me answer: the account's trial flag and its plan, if any.</summary>
+        public JsonObject MeJson(Account acc) => new()
+        {
+            ["account"] = new JsonObject { ["trial7_used"] = acc.Trial7Used },
+            ["subscription"] = InfoJson(acc),
+        };
 
         public JsonObject? InfoJson(Account acc) => acc.Sub is not { } s ? null : new JsonObject
         {

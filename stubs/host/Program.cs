@@ -1,5 +1,6 @@
 // STAND-IN for the tunnel host, the separate native program that runs the VPN engine
-// (TunnelManager: Resources\nono-windows-host.exe; the self-test: Resources\pellaria-windows-host.exe).
+// (Resources\nono-windows-host.exe beside the app, TunnelManager.HostExeRelativePath, which TunnelManager
+// and the self-test start).
 // That program is not in the repo. This one speaks the host's side of the line protocol as the client
 // codes it (001_SyveZaCore/src/PipeCodec.cs, HostProcessLauncher.cs, CleanupRunner.cs, CleanupReport.cs),
 // but runs no engine and installs no adapter or routes:
@@ -268,7 +269,7 @@ internal static class Program
             for (var i = 0; race && i < lanes.Count; i++)
             {
                 var o = outcomes[i];
-                var result = lanes[i].ConfigError is not null ? "config" : i == winner ? "won" : o!.Id == "aborted" ? "cut" : "fail";
+                var result = lanes[i].ConfigError is not null ? "config" : i == winner ? "ok" : o!.Id == "aborted" ? "cut" : "fail";
                 Emit(new JsonObject
                 {
                     ["type"] = "record", ["attempt_id"] = s.AttemptId,

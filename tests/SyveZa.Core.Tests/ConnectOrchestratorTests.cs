@@ -76,19 +76,6 @@ public sealed class ConnectOrchestratorTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task TapDialsAndReachesConnected()
-    {
-        var connect = await TapAndConnect();
-
-        var snap = orchestrator.Snapshot;
-        Assert.IsType<TunnelStatus.Connected>(snap.Status);
-        Assert.Equal(NSStatus.Connected, snap.Presented);
-        Assert.Equal(connect.ServerName, snap.ConnectedServer);
-        Assert.Equal(ConnectOrchestrator.Phase.Serving, snap.Phase);
-        Assert.Null(snap.NoticeKey);
-    }
-
-    [Fact]
     public async Task SecondTapDisconnects()
     {
         var connect = await TapAndConnect();
@@ -179,7 +166,11 @@ public sealed class ConnectOrchestratorTests : IAsyncDisposable
         var connect = await host.Next<HostConnect>();
         await Until(s => s.Status is TunnelStatus.Connecting);
         host.Push(Connected(connect));
-        await Until(s => s.Status is TunnelStatus.Connected);
+        var snap = await Until(s => s.Status is TunnelStatus.Connected);
+        Assert.Equal(NSStatus.Connected, snap.Presented);
+        Assert.Equal(connect.ServerName, snap.ConnectedServer);
+        Assert.Equal(ConnectOrchestrator.Phase.Serving, snap.Phase);
+        Assert.Null(snap.NoticeKey);
         return connect;
     }
 

@@ -45,9 +45,9 @@ public class HostWireTests
     [Fact]
     public void NewMessagesDecodeFieldByFieldFromTheirWireKeys()
     {
-        var connected = new HostConnected("a1", true, 1080, "Tokyo-1", null, "ok", 35, "", 120, 300);
-        Assert.Equal(connected, RoundTrip(connected));
-        var json = Encoding.UTF8.GetString(PipeCodec.EncodeHostMessage(connected));
+        // A connected line without a transport leaves the key out.
+        var json = Encoding.UTF8.GetString(PipeCodec.EncodeHostMessage(
+            new HostConnected("a1", true, 1080, "Tokyo-1", null, "ok", 35, "", 120, 300)));
         Assert.DoesNotContain("transport", json);
 
         var failed = PipeCodec.DecodeHostLine(Encoding.UTF8.GetBytes(

@@ -67,6 +67,8 @@ public class ControlPlaneTests
 
         var link = await APIClient.Instance.PaylinkAsync("month", "en");
         Assert.True(ExternalLinks.IsAllowed(link.Url));
+        // The order stays unpaid until the test pays it.
+        Assert.NotEqual("monthly", (await APIClient.Instance.MeAsync()).Subscription?.PlanType);
 
         // The test's own call, a route of the stand-in alone, marks the order paid.
         var code = System.Web.HttpUtility.ParseQueryString(new Uri(link.Url).Query)["code"];

@@ -28,25 +28,21 @@ public class ShellTests
             WindowSizing.LogLine(96, empty, WindowSizing.Compute(96, empty, 1280, 800), new WindowSizing.Rect(26, 26, 1280, 800)));
     }
 
-    [Fact]
-    public void PlanLineNamesThePlanAndItsExpiryOrTheDateAlone()
+    /// <summary>The plan and its expiry, the date alone, and no date for lifetime and free plans
+    /// even in grace.</summary>
+    [Theory]
+    [InlineData("unknown_22", false, AppLanguage.En, "Weekly · expires Jan 5, 2027")]
+    [InlineData("Half-year", true, AppLanguage.En, "Expired Jan 5, 2027")]
+    [InlineData("monthly", true, AppLanguage.ZhHans, "月付 · 已于 2027年1月5日到期")]
+    [InlineData("lifetime", true, AppLanguage.En, "Lifetime")]
+    [InlineData("free", false, AppLanguage.ZhHans, "免费版")]
+    public void PlanLineNamesThePlanWithItsExpiryWhereItHasOne(string planType, bool grace, AppLanguage language, string line)
     {
-        var expires = new DateTime(2027, 1, 5, 23, 30, 0);
-        Assert.Equal("Weekly · expires Jan 5, 2027", PlanRowText.Line("unknown_22", expires, false, AppLanguage.En));
-        Assert.Equal("Expired Jan 5, 2027", PlanRowText.Line("Half-year", expires, true, AppLanguage.En));
-        Assert.Equal("月付 · 已于 2027年1月5日到期", PlanRowText.Line("monthly", expires, true, AppLanguage.ZhHans));
+        Assert.Equal(line, PlanRowText.Line(planType, new DateTime(2027, 1, 5, 23, 30, 0), grace, language));
     }
 
     [Fact]
-    public void LifetimeAndFreePlansShowNoDateEvenInGrace()
-    {
-        var expires = new DateTime(2027, 1, 5, 23, 30, 0);
-        Assert.Equal("Lifetime", PlanRowText.Line("lifetime", expires, true, AppLanguage.En));
-        Assert.Equal("免费版", PlanRowText.Line("free", expires, false, AppLanguage.ZhHans));
-    }
-
-    [Fact]
-    public void ClosingTheWindowRunsTheSlowExitThenLetsTheSecondCloseThrough()
+    public void UserCloseStartsTheSlowExitAndIsAllowedOnceExiting()
     {
         Assert.Equal(CloseAction.SlowExit, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: false));
         Assert.Equal(CloseAction.AllowClose, CloseRequestPolicy.Decide(CloseTrigger.UserClose, CloseWindowSetting.Exit, exiting: true));
