@@ -85,7 +85,7 @@ public class ControlPlaneTests
         // data.json's release for this machine's platform is newer than the running app, and the
         // running app is below its min_version.
         await UpdateChecker.Instance.CheckAsync();
-        Assert.Equal(new UpdateChecker.UpdateInfo("1.1.0", true), UpdateChecker.Instance.Info);
+        Assert.Equal(new UpdateChecker.UpdateInfo("1.1.0", true, "https://jalneza.net/download.html"), UpdateChecker.Instance.Info);
 
         // A stand-in of the test's own whose releases are the running version offers nothing.
         var dir = typeof(ControlPlaneTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()

@@ -17,16 +17,13 @@ namespace SyveZa.Services;
 /// </remarks>
 internal sealed partial class UpdateChecker : ObservableObject
 {
-    /// <summary>A newer version; a forced one cannot be dismissed.</summary>
-    public sealed record UpdateInfo(string LatestVersion, bool ForceUpdate);
+    /// <summary>A newer version and its download page; a forced one cannot be dismissed.</summary>
+    public sealed record UpdateInfo(string LatestVersion, bool ForceUpdate, string? Url);
 
     private static readonly Lazy<UpdateChecker> _instance = new(() => new UpdateChecker());
     public static UpdateChecker Instance => _instance.Value;
 
     [ObservableProperty] private UpdateInfo? _info;
-
-    /// <summary>The download page of the release last offered.</summary>
-    private string? _url;
 
     private UpdateChecker()
     {
@@ -53,17 +50,14 @@ internal sealed partial class UpdateChecker : ObservableObject
         {
             var latest = await APIClient.Instance.UpdateAsync(platform);
             var running = Version.Parse(Telemetry.AppVersion);
-            var newer = Version.TryParse(latest.Version, out var offered) && offered > running;
-            _url = newer ? latest.Url : null;
-            Info = newer
-                ? new UpdateInfo(latest.Version!, Version.TryParse(latest.MinVersion, out var min) && running < min)
+            Info = Version.TryParse(latest.Version, out var offered) && offered > running
+                ? new UpdateInfo(latest.Version!, Version.TryParse(latest.MinVersion, out var min) && running < min, latest.Url)
                 : null;
             AppLog.Info($"update: {platform} latest {latest.Version}, running {Telemetry.AppVersion}");
         }
         catch (APIException ex) when (ex.StatusCode == 404)
         {
             // The control plane has no release for this platform.
-            _url = null;
             Info = null;
             AppLog.Info($"update: no release for {platform}");
         }
@@ -76,12 +70,12 @@ internal sealed partial class UpdateChecker : ObservableObject
     /// <summary>Opens the offered release's download page; with nothing offered, nothing opens.</summary>
     public void StartDownload()
     {
-        if (_url == null)
+        if (Info?.Url is not { } url)
         {
             AppLog.Info("update: download requested, nothing offered");
             return;
         }
-        ExternalLinks.Open(_url);
+        ExternalLinks.Open(url);
     }
 
     /// <summary>Hides the offered update until the next check. The bar offers no close

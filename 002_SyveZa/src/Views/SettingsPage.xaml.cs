@@ -433,10 +433,12 @@ public sealed partial class SettingsPage : Page
         ExportResultText.Visibility = Visibility.Collapsed;
         try
         {
-            var report = await DiagnosticsExport.BuildAsync(DateTimeOffset.Now, CancellationToken.None);
+            // The report and its file name carry the same moment.
+            var now = DateTimeOffset.Now;
+            var report = await DiagnosticsExport.BuildAsync(now, CancellationToken.None);
             var picker = new Windows.Storage.Pickers.FileSavePicker
             {
-                SuggestedFileName = Path.GetFileNameWithoutExtension(DiagnosticsReport.FileName(DateTimeOffset.Now)),
+                SuggestedFileName = Path.GetFileNameWithoutExtension(DiagnosticsReport.FileName(now)),
             };
             picker.FileTypeChoices.Add("Text", new List<string> { ".txt" });
             // A desktop app's picker needs its owner window.
