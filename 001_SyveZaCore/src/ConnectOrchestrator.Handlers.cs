@@ -135,6 +135,18 @@ public sealed partial class ConnectOrchestrator
     // ------------------------------------------------------------------
 
     /// <summary>
+    /// The orchestrator asked for this end of the host session, so the lane frees here: the
+    /// tunnel lands disconnected and no recovery verdict runs.
+    /// </summary>
+    private void LandAskedStop()
+    {
+        disconnectPending = false;
+        SessionGone();
+        SetStatus(new TunnelStatus.Disconnected());
+        phase = SettledPhase();
+    }
+
+    /// <summary>
     /// The host gave up on the attempt it was dialing; its engine is down, so the host session
     /// ends here. host_start_failed lands like any failed start; every other failure goes to the
     /// recovery policy, which retries, escapes to an alternate or lets it land.
@@ -151,10 +163,7 @@ public sealed partial class ConnectOrchestrator
         // A failure while a stop is pending is the end that was asked for: it only frees the lane.
         if (disconnectPending)
         {
-            disconnectPending = false;
-            SessionGone();
-            SetStatus(new TunnelStatus.Disconnected());
-            phase = SettledPhase();
+            LandAskedStop();
             deps.Log($"attempt {f.AttemptId} failed while stopping id={f.Id}");
             return;
         }

@@ -1666,11 +1666,7 @@ public sealed partial class ConnectOrchestrator
         // A stop that was asked for only frees the lane; no recovery verdict runs.
         if (disconnectPending)
         {
-            disconnectPending = false;
-            SessionGone();
-            // The orchestrator asked for this end, so the lane frees here.
-            SetStatus(new TunnelStatus.Disconnected());
-            phase = SettledPhase();
+            LandAskedStop();
             deps.Log($"attempt {st.AttemptId} stopped cause={st.Cause}");
             return;
         }
