@@ -120,7 +120,7 @@ public static class WechatCardPrice
         // first-order price.
         if (fp is not null && trial7Used != true)
         {
-            string firstText = Approx(fp.AmountMinor);
+            string firstText = ApproxOf(money.ApproxTotal, money.AmountMinor, fp.Price, fp.AmountMinor, false, prefix);
             return new(name, firstText, ApproxPriceText.Bare(payText, prefix),
                 text(KeyFlagFirstOrder), Save(payText, firstText), Fill(settle, fp.Price));
         }
@@ -129,7 +129,7 @@ public static class WechatCardPrice
         if (promo is not null)
         {
             // Bare, so the struck regular price carries no estimate prefix.
-            string regularText = Approx(promo.RegularAmountMinor, bare: true);
+            string regularText = ApproxOf(money.ApproxTotal, money.AmountMinor, promo.RegularPrice, promo.RegularAmountMinor, true, prefix);
             return new(name, payText, regularText,
                 Fill(text(KeyFlagLaunch), PromoDeadline(promo.Until, zh)),
                 Save(regularText, payText), Fill(settle, money.Price));
