@@ -98,6 +98,7 @@ public sealed partial class PlansPage : Page
         // Plans survive an unload and reload. They are fetched again only when none have loaded
         // yet, either on first show or after a failed load.
         if (_plans.Count == 0) await LoadPlansAsync();
+        else Redraw();
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
