@@ -1,7 +1,7 @@
 // STAND-IN, NOT THE REAL SERVICE.
 // This program stands in for the SyveZa control plane: the sign-in, subscription and billing HTTPS
 // API the Windows app calls at <host>/api/v2/... (seed hosts https://cp-primary.example and
-// https://cp-backup.example in 002_SyveZa/src/Services/ControlPlane.cs). That server is not in this
+// https://cp-backup.example in SyveZa/src/Services/ControlPlane.cs). That server is not in this
 // repo. The routes and shapes are written from the client's own callers and decoders: APIClient.cs,
 // SubscriptionStore.cs, DeviceStore (DeviceLabel.cs), the telemetry outbox, and the core decoders
 // MeDecode, StrictDecode, DeviceDecode and FreeActivateDecode.

@@ -2,7 +2,7 @@
 // (Resources\nono-windows-host.exe beside the app, TunnelManager.HostExeRelativePath, which TunnelManager
 // and the self-test start).
 // That program is not in the repo. This one speaks the host's side of the line protocol as the client
-// codes it (001_SyveZaCore/src/PipeCodec.cs, HostProcessLauncher.cs, CleanupRunner.cs, CleanupReport.cs),
+// codes it (SyveZa.Core/src/PipeCodec.cs, HostProcessLauncher.cs, CleanupRunner.cs, CleanupReport.cs),
 // but runs no engine and installs no adapter or routes:
 //   --stdio    one JSON object per line on stdin/stdout, log lines on stderr, exit 0 when stdin closes.
 //              A "tunnel" is one TCP connection to the server named in engine_config_json; probe and

@@ -1,4 +1,4 @@
-// Stand-in for the code the WinUI XAML compiler generates from 002_SyveZa/src/Views/PlansPage.xaml
+// Stand-in for the code the WinUI XAML compiler generates from SyveZa/src/Views/PlansPage.xaml
 // (PlansPage.g.i.cs): InitializeComponent and one field per x:Name, typed as its element.
 // Compiled only off Windows, where the XAML compiler cannot run; a Windows build uses the
 // generated code instead. It must follow the .xaml file: same x:Class, same names and types.
