@@ -665,14 +665,14 @@ public sealed partial class ConnectOrchestrator
     /// The service form and the other form use different deadlines, and each depends on whether the
     /// adapter was seen ready.
     /// </summary>
-    private TimeSpan A7Deadline() => deps.ServiceHostForm
-        ? HostTimeouts.A7DeadlineService(deps.AdapterReadySeen())
+    private TimeSpan ReadyDeadline() => deps.ServiceHostForm
+        ? HostTimeouts.ReadyDeadlineService(deps.AdapterReadySeen())
         : HostTimeouts.HelloDeadline(deps.AdapterReadySeen());
 
     private void WaitHost(Attempt a)
     {
         preparing = true;
-        Await(deps.Host.WaitReadyAsync(A7Deadline(), CancellationToken.None),
+        Await(deps.Host.WaitReadyAsync(ReadyDeadline(), CancellationToken.None),
             r => HostWaited(a, r),
             _ => HostWaited(a, deps.Host.Readiness));
     }
@@ -880,7 +880,7 @@ public sealed partial class ConnectOrchestrator
             a.Phase = Phase.HostWait;
             phase = Phase.HostWait;
             preparing = true;
-            Await(deps.Host.WaitReadyAsync(A7Deadline(), CancellationToken.None),
+            Await(deps.Host.WaitReadyAsync(ReadyDeadline(), CancellationToken.None),
                 r => Resend(a, connect, r),
                 _ => Resend(a, connect, deps.Host.Readiness));
             return false;

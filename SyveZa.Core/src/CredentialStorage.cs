@@ -28,7 +28,7 @@ public sealed record CredentialRecord(
     public bool IsSession(string sessionToken) =>
         !string.IsNullOrEmpty(sessionToken) && string.Equals(sessionToken, SessionToken, StringComparison.Ordinal);
 
-    /// Publish and durable write share this one value (D30). A pair bound to
+    /// Publish and durable write share this one value. A pair bound to
     /// another account is cleared with the fresh identity it was not issued
     /// for; the same account carries its pair over unchanged.
     public static CredentialRecord SignedIn(
@@ -53,7 +53,7 @@ public sealed record CredentialRecord(
             signedInAt);
     }
 
-    /// An empty string in either slot stores as cleared (D23).
+    /// An empty string in either slot stores as cleared.
     public CredentialRecord WithCredentials(string? userUuid, string? hy2KeyWrapped) =>
         this with
         {

@@ -32,8 +32,7 @@ public enum CredentialWriteStatus
     Unchanged,
 }
 
-/// Result of a write. Failure is a returned state, never a thrown exception
-/// (D29).
+/// Result of a write. Failure is a returned state, never a thrown exception.
 public readonly record struct CredentialWriteResult(
     CredentialWriteStatus Status,
     string? FailureKind)
@@ -43,7 +42,7 @@ public readonly record struct CredentialWriteResult(
     public bool Applied => Status != CredentialWriteStatus.NotCurrentSession;
 }
 
-/// The one home of all credential state (D29): one record, one published
+/// The one home of all credential state: one record, one published
 /// value read without a lock, every mutation serialized under one gate with a
 /// vault write that reports its failure kind. `System.Threading.Lock` with an
 /// explicit `Scope` is the analyzer-blessed equivalent of Swift's `OSAllocatedUnfairLock`.
@@ -157,7 +156,7 @@ public sealed class CredentialStore
         }
     }
 
-    /// Publishes and writes a fresh sign-in (D30). The device ownership pair
+    /// Publishes and writes a fresh sign-in. The device ownership pair
     /// carries over only when the stored record already belongs to this
     /// account; another account's cached pair is cleared with the write.
     public CredentialWriteResult SignIn(
@@ -187,7 +186,7 @@ public sealed class CredentialStore
         }
     }
 
-    /// Conditional write (D31): Applied is false, with nothing written, when
+    /// Conditional write: Applied is false, with nothing written, when
     /// the stored session is no longer the request's. An effectively equal
     /// target skips the write.
     public CredentialWriteResult TryStoreCredentials(
@@ -207,7 +206,7 @@ public sealed class CredentialStore
         }
     }
 
-    /// Conditional pair clear (D31). Called after an ownership mismatch or a
+    /// Conditional pair clear. Called after an ownership mismatch or a
     /// reactive 401 that must not let the next request reuse the pair.
     public CredentialWriteResult TryClearCredentials(string sessionTokenAtRequest)
     {
@@ -223,7 +222,7 @@ public sealed class CredentialStore
         }
     }
 
-    /// Residency (D33): a snapshot with no owner is pre-1.10 cache and is
+    /// Residency: a snapshot with no owner is pre-1.10 cache and is
     /// owned by whoever is signed in now.
     public static bool SnapshotBelongsTo(long? snapshotOwner, long currentAccount) =>
         snapshotOwner is null || snapshotOwner.Value == currentAccount;

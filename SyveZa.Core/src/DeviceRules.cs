@@ -1,6 +1,6 @@
 namespace SyveZa.Core;
 
-/// Device-list throttle and identity rules (D20, D21).
+/// Device-list throttle and identity rules.
 public static class DeviceRules
 {
     public const int ThrottleSeconds = 60;

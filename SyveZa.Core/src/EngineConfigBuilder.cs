@@ -59,7 +59,7 @@ public static class EngineConfigBuilder
     /// <summary>The rules-mode document path key.</summary>
     public const string FieldRulesPath = "rules_path";
 
-    /// <summary>Maximum <c>node_id</c> length (SR01).</summary>
+    /// <summary>Maximum <c>node_id</c> length.</summary>
     public const int MaxNodeIdLength = 64;
 
     /// <summary>
@@ -154,7 +154,7 @@ public static class EngineConfigBuilder
     }
 
     /// <summary>The <c>node_id</c> token-alphabet check: 1…64 characters from
-    /// <c>[A-Za-z0-9._-]</c> (SR01).</summary>
+    /// <c>[A-Za-z0-9._-]</c>.</summary>
     public static bool IsValidNodeId(string? node)
     {
         // Null or empty is rejected, so a missing node_id always blocks the signed fields.

@@ -4,11 +4,11 @@ namespace SyveZa.Core;
 
 public static class HostTimeouts {
     // Компонент: протокол GUI↔host, host.model — таймауты, backoff, разметка восстановлений.
-    // Зачем T2: R28 требует расширить hello-таймаут до 60с ТОЛЬКО до первого
+    // Hello-таймаут расширен до 60с ТОЛЬКО до первого
     //   adapter_ready (первый запуск, драйвер грузится); после первого —
     //   прежний (Hello 10с).
     // Сервисный транспорт: до первого adapter_ready — тоже HelloFirstInstall;
-    //   после — HelloService (hello) и A7Service (готовность).
+    //   после — HelloService (hello) и ReadyService (готовность).
     public const int CleanupMaxRuns = 3;               // ≤3 прогона (cleanup.exe без флагов)
     public const int MaxRestarts = 3;                 // ≤3 быстрых npm-крашей, потом авария
     public const int ServiceMaxRestarts = 6;         // лимит рестартов сервисного оркестратора
@@ -19,8 +19,8 @@ public static class HostTimeouts {
     /// <summary>Таймаут hello сервисного транспорта: после первого adapter_ready — HelloService; до первого ready — HelloFirstInstall.</summary>
     public static TimeSpan HelloDeadlineService(bool adapterReadySeen) => adapterReadySeen ? HelloService : HelloFirstInstall;
     /// <summary>Таймаут готовности сервисного транспорта: до первого ready —
-    /// HelloFirstInstall; после первого adapter_ready — A7Service.</summary>
-    public static TimeSpan A7DeadlineService(bool adapterReadySeen) => adapterReadySeen ? A7Service : HelloFirstInstall;
+    /// HelloFirstInstall; после первого adapter_ready — ReadyService.</summary>
+    public static TimeSpan ReadyDeadlineService(bool adapterReadySeen) => adapterReadySeen ? ReadyService : HelloFirstInstall;
     /// <summary>
     /// 25 s covers 20 s of execution plus a 5 s margin.
     /// </summary>
@@ -28,7 +28,7 @@ public static class HostTimeouts {
     public static TimeSpan CloseInputWait { get; } = TimeSpan.FromSeconds(3.5);// сначала stdin, корректный исход
     public static TimeSpan StdoutDrainAfterExit { get; } = TimeSpan.FromSeconds(1); // доспуск хвоста stdout после кончины процесса
     public static TimeSpan StaleKillWait { get; } = TimeSpan.FromSeconds(2);   // taskkill /T /F
-    /// <summary>T2: watchdog выключения завершает процесс сам, если ОС не дала сделать это.</summary>
+    /// <summary>Watchdog выключения завершает процесс сам, если ОС не дала сделать это.</summary>
     public static TimeSpan SessionEndingWait { get; } = TimeSpan.FromSeconds(3);
     public static TimeSpan Hello { get; } = TimeSpan.FromMilliseconds(10000); // hello последующих запусков
     public static TimeSpan HelloFirstInstall { get; } = TimeSpan.FromSeconds(60); // hello ДО первого adapter_ready
@@ -60,7 +60,7 @@ public static class HostTimeouts {
     /// </summary>
     public static TimeSpan ServiceLinkGuard { get; } = TimeSpan.FromSeconds(40); // GUI-таймерная страховка — вторая линия поверх watchdog-а
     public static TimeSpan HelloService { get; } = TimeSpan.FromSeconds(15); // hello канала после первого ready
-    public static TimeSpan A7Service { get; } = TimeSpan.FromSeconds(20); // готовность после первого ready
+    public static TimeSpan ReadyService { get; } = TimeSpan.FromSeconds(20); // готовность после первого ready
     public static TimeSpan ServiceRestartWindow { get; } = TimeSpan.FromMinutes(10); // серии рестартов оркестратора
     /// <summary>
     /// Six entries, the same as ServiceMaxRestarts; together they add 60 s of delay, well inside

@@ -9,6 +9,6 @@ public sealed record PlanServer(
     string Rail,   // one kind token: hy2|reality|direct|others
     string Host,
     int Port,
-    int ProbePort, // probe port; 0 = unannounced, never probed (C12)
+    int ProbePort, // probe port; 0 = unannounced, never probed
     string BaseName,
     PlanServerHint? Hint = null);

@@ -14,7 +14,7 @@ public sealed class ProbeScheduler : IProbeScheduler
     public const int TimeoutMs = 1200;
 
     /// <summary>
-    /// The fixed probe target ceiling (C12): a plan carrying more probeable
+    /// The fixed probe target ceiling: a plan carrying more probeable
     /// nodes than this has the excess, in the order the plan declared it,
     /// simply not probed this cycle.
     /// </summary>
@@ -60,7 +60,7 @@ public sealed class ProbeScheduler : IProbeScheduler
     /// <summary>True when something arrived worth one more coalesced pass once the in-flight one finishes.</summary>
     public bool Dirty { get; private set; }
 
-    /// <summary>The two rails that are ever probed (C10/C13).</summary>
+    /// <summary>The two rails that are ever probed.</summary>
     public static bool IsProbeRail(string rail)
         => string.Equals(rail, "hy2", StringComparison.Ordinal) || string.Equals(rail, "reality", StringComparison.Ordinal);
 
@@ -184,8 +184,8 @@ public sealed class ProbeScheduler : IProbeScheduler
         var targets = new List<ProbeTarget>();
         foreach (var s in servers)
         {
-            // Only the two probe rails (C13); direct/others and servers without
-            // an announced probe port are never probed (C12).
+            // Only the two probe rails; direct/others and servers without
+            // an announced probe port are never probed.
             if (IsProbeRail(s.Rail) && s.ProbePort != 0 && targets.Count < MaxTargets)
                 targets.Add(new ProbeTarget(s.Name, s.Host, s.ProbePort));
         }

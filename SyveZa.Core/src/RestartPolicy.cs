@@ -51,7 +51,7 @@ public sealed class HostRestartPolicy
         HostTimeouts.RestartWindow, 3, HostTimeouts.RestartBackoff);
 
     /// <summary>
-    /// 常驻服务进程（诊断 / 后台巡检）用的宽松策略（S17 / 06 §4.4）。
+    /// 常驻服务进程（诊断 / 后台巡检）用的宽松策略（06 §4.4）。
     /// 与链路宿主共用节流规则，换用服务自己的窗口、次数（窗口内最多 6 次）与退避表。
     /// </summary>
     public static HostRestartPolicy ForService => new(

@@ -12,7 +12,7 @@ public sealed class SelectionStore : ISelectionStore
 
     /// <summary>
     /// An engine rtt differing from the stored one by less than this, with the
-    /// same loss, is jitter and does not rewrite a recent record (C10).
+    /// same loss, is jitter and does not rewrite a recent record.
     /// </summary>
     public const int EngineJitterMs = 5;
 
@@ -29,7 +29,7 @@ public sealed class SelectionStore : ISelectionStore
 
     /// <summary>
     /// An engine write inside this window of the last stored one, with reasonably
-    /// close rtt and the same loss, is a duplicate — never churns health_updated_at (C10).
+    /// close rtt and the same loss, is a duplicate — never churns health_updated_at.
     /// </summary>
     public static readonly TimeSpan EngineJitterRefresh = TimeSpan.FromSeconds(120);
 
@@ -130,7 +130,7 @@ public sealed class SelectionStore : ISelectionStore
         return false;
     }
 
-    /// <summary>A sub-5ms probe reading is treated as a local-proxy false pass rather than a real measurement (C10/C11/C12/C13).</summary>
+    /// <summary>A sub-5ms probe reading is treated as a local-proxy false pass rather than a real measurement.</summary>
     internal static bool IsLocalFake(int ms) => ms is >= 0 and < LocalFakeBelowMs;
     /// <summary>
     /// Truncates microseconds to milliseconds: 1,999 µs gives 1 ms and 999 µs gives 0, which

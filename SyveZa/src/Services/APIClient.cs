@@ -176,7 +176,7 @@ public class APIClient
 
     // Plumbing
 
-    // ---- Control-plane attempt pool (Week 9 / issue #22) -------------------
+    // ---- Control-plane attempt pool ----------------------------------------
     async Task<T> Get<T>(string path, bool requireAuth = true,
         TimeSpan? attemptTimeout = null, Func<string, T>? decode = null)
         => await SendJson(HttpMethod.Get, path, requireAuth, null,
@@ -299,7 +299,7 @@ public class APIClient
         {
             // Only THIS request's authenticated session is at stake. A stale 401 (an /me that was
             // in flight while signout then replace+re-login landed) must not tear down a valid new
-            // session. Unauthenticated calls (login/signup) never touch the shared store at all. (#19)
+            // session. Unauthenticated calls (login/signup) never touch the shared store at all.
             if (requireAuth && AuthStore is { } stillThisSession && stillThisSession.IsCurrentSession(bearer))
                 stillThisSession.SignOut(SignOutReason.TokenExpired);
             // Sign-in with a wrong password returns 401 invalid_credentials and must not read as
