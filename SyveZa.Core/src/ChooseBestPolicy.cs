@@ -103,7 +103,7 @@ public static class ChooseBestPolicy
         // ---- Best scored member of a list, with optional spread ----
         public PlanServer? BestScored(IReadOnlyList<PlanServer> list)
         {
-            PlanServer? bestId = null;
+            PlanServer? best = null;
             var topScore = int.MaxValue;
             var scored = new List<(PlanServer s, int score)>();
             foreach (var s in list)
@@ -112,9 +112,9 @@ public static class ChooseBestPolicy
                 scored.Add((s, sc));
                 // Strict less-than keeps the earliest of equal scores, so list order breaks exact
                 // ties.
-                if (bestId is null || sc < topScore) { bestId = s; topScore = sc; }
+                if (best is null || sc < topScore) { best = s; topScore = sc; }
             }
-            if (bestId is null || !_spreadOn || _spreadSeed is not { } seed) return bestId;
+            if (best is null || !_spreadOn || _spreadSeed is not { } seed) return best;
 
             // The best node is always among the tied. Example: top score 10 admits every node
             // scoring up to 18.
@@ -123,23 +123,23 @@ public static class ChooseBestPolicy
             {
                 // Set only when spread moved away from the top scorer, so the trace says "spread"
                 // only for a real change.
-                if (!string.Equals(sp.Name, bestId.Name, StringComparison.Ordinal)) SpreadPickId = sp.Name;
+                if (!string.Equals(sp.Name, best.Name, StringComparison.Ordinal)) SpreadPickId = sp.Name;
                 return sp;
             }
-            return bestId;
+            return best;
         }
 
         public PlanServer? FirstUsable(IReadOnlyList<PlanServer> list)
         {
-            PlanServer? id = null; var topScore = int.MaxValue;
+            PlanServer? usable = null; var topScore = int.MaxValue;
             foreach (var s in list)
             {
                 if (KnownUnreachable(s)) continue;
                 // Unscored nodes are ordered by fresh load alone, with unknown load taken as 50.
                 var sc = s.Hint?.LoadFresh(_now) ?? 50;
-                if (id is null || sc < topScore) { id = s; topScore = sc; }
+                if (usable is null || sc < topScore) { usable = s; topScore = sc; }
             }
-            return id;
+            return usable;
         }
 
         private bool HintDrain(PlanServer s) => s.Hint is { } h && h.IsFresh(_now) && h.IsDrain;
@@ -159,10 +159,10 @@ public static class ChooseBestPolicy
         var hy2 = servers.Where(s => Is(s, "hy2")).ToList();
         // With core rails only and hy2 primary, naive is dropped as a fallback, but reality is
         // still tried.
-        var crateOnly = coreRailsOnly && hy2Primary;
+        var coreOnly = coreRailsOnly && hy2Primary;
         var firstRail = hy2Primary ? hy2 : naive;
         var secondRail = hy2Primary ? naive : hy2;
-        var fallback = crateOnly ? new List<PlanServer>() : secondRail;
+        var fallback = coreOnly ? new List<PlanServer>() : secondRail;
         var reality = servers.Where(s => Is(s, "reality")).ToList();
 
         // Each rail is tried scored first, then merely usable. After that comes any usable server,
@@ -185,7 +185,7 @@ public static class ChooseBestPolicy
             // same tier. Example: current 30 is left for 18 but kept against 19. An unscored
             // current node, or a naive or cdn current node under core-rails-only, is never kept.
             if (current is not null
-                && (!crateOnly || (!Is(current, "naive") && !Is(current, "cdn")))
+                && (!coreOnly || (!Is(current, "naive") && !Is(current, "cdn")))
                 && ctx.Score(current) is { } currentScore
                 && ctx.Score(result) is { } resultScore
                 && TierOf(current, hy2Primary) == TierOf(result, hy2Primary)

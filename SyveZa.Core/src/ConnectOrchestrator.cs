@@ -136,7 +136,7 @@ public sealed partial class ConnectOrchestrator
     private string? summaryNode;
     private string? summaryProto;
     private int summarySamples;
-    private int summaryDegradeding;
+    private int summaryDegradeds;
 
     private readonly Dictionary<string, (DateTimeOffset Entry, int ClickIdx)> attemptTelemetry = new(StringComparer.Ordinal);
     private readonly Queue<string> attemptTelemetryOrder = new();
@@ -1938,10 +1938,8 @@ public sealed partial class ConnectOrchestrator
 
     private void OnReconnectForRoutingChange()
     {
-        // This local cur shadows the attempt field; it holds the served session, not the lane's
-        // attempt.
-        var cur = session;
-        if (cur is null || status is not (TunnelStatus.Connected or TunnelStatus.Degraded))
+        var serving = session;
+        if (serving is null || status is not (TunnelStatus.Connected or TunnelStatus.Degraded))
         {
             deps.Log("routing_change reconnect skipped no_target");
             return;
@@ -1951,7 +1949,7 @@ public sealed partial class ConnectOrchestrator
             deps.Log("routing_change reconnect skipped offline");
             return;
         }
-        var target = cur.Target;
+        var target = serving.Target;
         // The disconnect runs synchronously on the pump, so the generation and attempt id captured
         // on the next lines already reflect it. target is read before the call because
         // OnDisconnect clears the session.
@@ -1964,13 +1962,13 @@ public sealed partial class ConnectOrchestrator
         void Settle()
         {
             if (gen != generation) return;                   // another reconnect overtook this one
-            // casing is true once an attempt newer than the one captured right after the
+            // newerEntered is true once an attempt newer than the one captured right after the
             // disconnect has entered the lane. With no newer attempt, the pinned re-dial enters at
             // once. With one, Settle polls every 100 ms until 6 000 ms have passed since the
             // disconnect (about 60 polls) and then enters anyway. A generation change stops the
             // loop.
-            var casing = currentAttemptId != entry;
-            if (!casing || deps.Clock.MonotonicMs - started >= RoutingChangeWaitMs)
+            var newerEntered = currentAttemptId != entry;
+            if (!newerEntered || deps.Clock.MonotonicMs - started >= RoutingChangeWaitMs)
                 Entry(ChainIntent.UserTap(RoutingChangeSite), target, parentUserInitiated: true, chainId: null, hop: 0, rootAutoRecover: false);
             else
                 After(TimeSpan.FromMilliseconds(RoutingChangePollMs), Settle);
@@ -2165,7 +2163,7 @@ public sealed partial class ConnectOrchestrator
         summaryNode = NodeName.LogicalName(chosen) ?? chosen;
         summaryProto = session?.Transport;
         summarySamples = 0;
-        summaryDegradeding = 0;
+        summaryDegradeds = 0;
     }
 
     /// <summary>
@@ -2180,7 +2178,7 @@ public sealed partial class ConnectOrchestrator
         var ended = deps.Clock.UtcNow;
         Emit("vpn.session.summary", "info", null, null, null, null,
             SessionSummary.Metadata(reason, by, summaryStartedAt, ended, summaryNode, summaryProto,
-                summarySamples, summaryDegradeding, TzOffsetMin(ReadEnv(), ended)));
+                summarySamples, summaryDegradeds, TzOffsetMin(ReadEnv(), ended)));
     }
 
     private void NoteHealthForSummary(HostHealth h)
@@ -2189,7 +2187,7 @@ public sealed partial class ConnectOrchestrator
         // This runs before OnHostHealth updates status, so only a transition from Connected
         // counts. Repeated degraded reports while already Degraded do not add to the count.
         if (string.Equals(h.State, "degraded", StringComparison.Ordinal) && status is TunnelStatus.Connected)
-            summaryDegradeding++;
+            summaryDegradeds++;
     }
 
     private void NoteSampleForSummary(HostEngineSample e)

@@ -77,8 +77,8 @@ public static partial class CredentialCodec
         // Fewer than three fields cannot hold a token, an account id and an email.
         if (parts.Length < 3) return null;
 
-        string id = parts[0];
-        if (id.Length == 0) return null;
+        string token = parts[0];
+        if (token.Length == 0) return null;
 
         // NumberStyles.None accepts digits only, so a sign or space, as in "-5" or " 5", rejects
         // the record.
@@ -95,16 +95,16 @@ public static partial class CredentialCodec
         // UUID when there are exactly four fields or it has UUID shape. An empty tail yields null.
         string tail = parts[^1];
         bool tailIsEmail = tail.Contains('@', StringComparison.Ordinal);
-        bool hasToken = parts.Length >= 4 && !tailIsEmail;
-        bool hasUuid = hasToken
+        bool hasTail = parts.Length >= 4 && !tailIsEmail;
+        bool hasUuid = hasTail
             && (parts.Length == 4 || tail.Length == 0 || UuidShape().IsMatch(tail));
 
-        int payloadEnd = hasToken ? parts.Length - 1 : parts.Length;
+        int payloadEnd = hasTail ? parts.Length - 1 : parts.Length;
         string? userUuid = hasUuid && tail.Length > 0 ? tail : null;
         string joined = string.Join('|', parts, 2, payloadEnd - 2);
         // The owner is set only when a UUID was recovered. v1 carried no wrapped key and no
         // sign-in time.
-        return new CredentialRecord(id, userId, joined, userUuid, null, userUuid is null ? null : userId, null);
+        return new CredentialRecord(token, userId, joined, userUuid, null, userUuid is null ? null : userId, null);
     }
 
     /// True for a v1 record whose session token is empty. A v2 payload

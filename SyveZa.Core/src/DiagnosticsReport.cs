@@ -57,7 +57,7 @@ public static partial class DiagnosticsReport
             // The header's newline and the blank line closing the section.
             total += Utf8(Header(s.Title)) + 2;
             var lines = new string[s.Lines.Count];
-            var offsets = new long[s.Lines.Count];
+            var sizes = new long[s.Lines.Count];
             for (var j = 0; j < s.Lines.Count; j++)
             {
                 var raw = s.Lines[j];
@@ -66,11 +66,11 @@ public static partial class DiagnosticsReport
                 var line = OneLine(s.Redact ? redact(raw) : raw);
                 lines[j] = line;
                 // Newline counted per line.
-                offsets[j] = Utf8(line) + 1;
-                total += offsets[j];
+                sizes[j] = Utf8(line) + 1;
+                total += sizes[j];
             }
             prepared.Add(lines);
-            bytes.Add(offsets);
+            bytes.Add(sizes);
         }
         var budget = maxBytes - Reserve;
         var dropped = new int[sections.Count];

@@ -44,7 +44,7 @@ public static partial class HostDiagFormat
             // 其余 VPN 适配器的类型：去重、有序，取值仍过 Word() 允许集。
             var otherVpns = new SortedSet<string>(StringComparer.Ordinal);
             // 本隧道接口上是否有 DNS。
-            var dnsReachable = false;
+            var dnsViaTunnel = false;
             foreach (var i in root.GetProperty("ifaces").EnumerateArray())
             {
                 var vpnKind = Opt(i, "vpn");
@@ -65,7 +65,7 @@ public static partial class HostDiagFormat
                 {
                     // Count treats a missing or non-numeric dns as 0. For example, dns 2 on the
                     // own interface gives true.
-                    dnsReachable |= Count(i, "dns") > 0;
+                    dnsViaTunnel |= Count(i, "dns") > 0;
                 }
                 else if (vpnKind != null)
                 {
@@ -74,7 +74,7 @@ public static partial class HostDiagFormat
                     otherVpns.Add(Word(vpnKind));
                 }
             }
-            detail.Add("dns_via_tunnel: " + (dnsReachable ? "true" : "false"));
+            detail.Add("dns_via_tunnel: " + (dnsViaTunnel ? "true" : "false"));
             detail.Add("other_vpn_adapters: "
                 + (otherVpns.Count == 0 ? "none" : string.Join(",", otherVpns)));
             detail.Add("elapsed_ms: " + Num(root.GetProperty("elapsed_ms")));

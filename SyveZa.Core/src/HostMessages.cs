@@ -129,7 +129,7 @@ public sealed class HostQueryTracker
         {
             // The counter only grows, so ids are unique and the first ordinal match is the only
             // one.
-            var index = inFlight.FindIndex(equal => string.Equals(equal.ReqId, reqId, StringComparison.Ordinal));
+            var index = inFlight.FindIndex(entry => string.Equals(entry.ReqId, reqId, StringComparison.Ordinal));
             if (index < 0) return false;
             inFlight.RemoveAt(index);
             return true;

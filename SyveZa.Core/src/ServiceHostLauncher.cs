@@ -52,7 +52,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
     private async Task<ServiceConnectResult> RunAsync(long instance, bool mayStart, CancellationToken ct)
     {
         var started = clock.MonotonicMs;
-        bool scmRetried = false, scmPending = false;
+        bool startCalled = false, scmPending = false;
         long pendingSince = 0;
         while (true)
         {
@@ -66,7 +66,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
                 (Since(started) >= HostTimeouts.ServiceLinkWatchdog
                  || (scmPending && Since(pendingSince) >= HostTimeouts.ServiceRunningWait)))
                 reading = ScmReading.DeadlineReached;
-            switch (ServiceScmTable.Decide(reading, mayStart, scmPending, scmRetried))
+            switch (ServiceScmTable.Decide(reading, mayStart, scmPending, startCalled))
             {
                 case ScmStep.ConnectPipe:
                     return await ConnectPipeAsync(instance, query, started, ct).ConfigureAwait(false);
@@ -82,7 +82,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
                     break;
                 case ScmStep.CallStartService:
                     int start = native.StartService("NonoVPNHost");
-                    scmRetried = true;
+                    startCalled = true;
                     if (ServiceScmTable.AfterStartService(start) != ScmStep.WaitRunning)
                         return new ServiceConnectResult.CannotStart(string.Create(CultureInfo.InvariantCulture,
                             $"StartService 失败 error={start}"));

@@ -318,9 +318,9 @@ public sealed class TelemetryOutbox
             // These items are settled and leave the queue. A single item that is too large is
             // tagged with its event type; anything else is tagged batch.
             default:  // 其余状态：按状态码记拒绝，单条超限记事件类型
-                var fallback = response.Status.ToString(CultureInfo.InvariantCulture);
+                var status = response.Status.ToString(CultureInfo.InvariantCulture);
                 foreach (var item in items)
-                    result.Reject(item, items.Count == 1 && kind == TelemetryResponseKind.TooLarge ? fallback + ":" + item.EventType : fallback + ":batch");
+                    result.Reject(item, items.Count == 1 && kind == TelemetryResponseKind.TooLarge ? status + ":" + item.EventType : status + ":batch");
                 return SendStop.None;
         }
     }

@@ -275,11 +275,10 @@ public sealed class DataDirSlot
 
         // The note names the error class and its HRESULT, never a path.
         var destinationData = _fs.Probe(newDir);
-        // newData is true when the old folder is still there.
-        var newData = _fs.Exists(oldDir);
+        var oldExists = _fs.Exists(oldDir);
         // The side is chosen from what is on disk after the attempts, not from what was there
         // before them.
-        side = Pick(destinationData, newData);
+        side = Pick(destinationData, oldExists);
         var using_ = UsingFolder(side);
         var n = attempts.ToString(CultureInfo.InvariantCulture);
         // Precedence: success, then an error, then the reason the old folder is still present. The
@@ -287,7 +286,7 @@ public sealed class DataDirSlot
         return moved ? $"renamed (attempts {n}){using_}"
             : moveError is not null
                 ? $"not renamed ({moveError.GetType().Name} hr 0x{moveError.HResult.ToString("X8", CultureInfo.InvariantCulture)}, {n} attempts){using_}"
-            : newData
+            : oldExists
                 ? destinationData switch
                 {
                     DataDirNewState.Unreadable => $"not renamed (new folder unreadable){using_}",

@@ -119,7 +119,7 @@ public partial class TunnelManager : ObservableObject
 		SyncSubscription();
 		// A failing legacy probe is logged and does not stop the tap.
 		try { LegacyProbed?.Invoke(App.ProbeLegacy()); }
-		catch (Exception wx) { AppLog.Warn("app: legacy notice failed (" + wx.GetType().Name + ")"); }
+		catch (Exception ex) { AppLog.Warn("app: legacy notice failed (" + ex.GetType().Name + ")"); }
 		_orchestrator.Tap();
 	}
 
