@@ -124,16 +124,15 @@ public sealed class DialPlanner : IDialPlanner
             hy2First: hy2First,
             coreRailsOnly: false);
         LastPickTrace = trace;
-        var bestPlan = best;
         // With no held region, the lock comes only from the chosen best server.
         var raceCands = AutoRoutePolicy.RaceList(
-            AutoRoutePolicy.Candidates(bestPlan, autoServers, health, AutoRoutePolicy.Hy2State.Unknown,
+            AutoRoutePolicy.Candidates(best, autoServers, health, AutoRoutePolicy.Hy2State.Unknown,
                 AutoRoutePolicy.WindowsAutoRails, now),
-            AutoRoutePolicy.EffectiveRegionLock(null, bestPlan));
+            AutoRoutePolicy.EffectiveRegionLock(null, best));
         // Racing is skipped only when the "race" flag reads off; otherwise ShouldRace decides.
         if (!flags.IsOff("race") && AutoRoutePolicy.ShouldRace(raceCands, AutoRoutePolicy.Hy2State.Unknown))
             return Raced(raceCands, "race", hy2First);
-        return Single(bestPlan, "manual", hy2First);
+        return Single(best, "manual", hy2First);
     }
 
     private static string? RegionOf(string? id, IReadOnlyList<PlanServer> servers) =>

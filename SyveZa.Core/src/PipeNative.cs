@@ -156,12 +156,11 @@ public sealed class PipeNative : IPipeNative
     {
         // isConnected adopts the already opened handle, and isAsync must match the overlapped
         // flag.
-        var stream = new System.IO.Pipes.NamedPipeClientStream(
+        return new System.IO.Pipes.NamedPipeClientStream(
             System.IO.Pipes.PipeDirection.InOut,
             isAsync: true,
             isConnected: true,
             pipe);
-        return stream;
     }
 
     private static uint Read(IntPtr buffer, int offset)

@@ -128,8 +128,7 @@ public sealed class RecoveryPolicy : IRecoveryPolicy {
     }
 
     PlanServer? FindServer(string name) {
-        var list = servers();
-        foreach (var s in list) if (string.Equals(s.Name, name, StringComparison.Ordinal)) return s;
+        foreach (var s in servers()) if (string.Equals(s.Name, name, StringComparison.Ordinal)) return s;
         return null;
     }
 

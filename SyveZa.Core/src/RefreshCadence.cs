@@ -46,8 +46,7 @@ public static class RefreshCadence
             // Counts from the later of the last poll and the connect. For example, a last poll at
             // 900, a connect at 1000 and no throttling give a due time of 1180.
             long anchor = Math.Max(lastPollAt, connectedSince);
-            var due = anchor + (f.IsThrottled ? FreeThrottledSecs : FreeConnectedSecs);
-            return due;
+            return anchor + (f.IsThrottled ? FreeThrottledSecs : FreeConnectedSecs);
         }
 
         if (!active && !string.Equals(f.State, "grace", StringComparison.Ordinal))

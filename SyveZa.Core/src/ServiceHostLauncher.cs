@@ -119,8 +119,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
             var opened = native.OpenPipe("\\\\.\\pipe\\ProtectedPrefix\\Administrators\\NonoVPN\\host", 1180035u);
             if (opened.Handle != null && opened.Error == 0)
             {
-                var verdict = await VerifyAsync(instance, opened.Handle, scm, ct).ConfigureAwait(false);
-                return verdict;
+                return await VerifyAsync(instance, opened.Handle, scm, ct).ConfigureAwait(false);
             }
             switch (opened.Error)
             {
@@ -175,7 +174,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
     {
         Stream? stream = null;
         bool connected = false;
-        object? deferred = null;
+        Exception? deferred = null;
         ServiceConnectResult? result = null;
         try
         {
@@ -239,7 +238,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
             handle.Dispose();
         }
         if (deferred != null)
-            ExceptionDispatchInfo.Capture((Exception)deferred).Throw();
+            ExceptionDispatchInfo.Capture(deferred).Throw();
         // If no exception was captured, every branch above has set result.
         return result!;
     }

@@ -68,7 +68,7 @@ public class HostWireTests
     public void EnumsWriteTheirWireStrings()
     {
         Assert.Equal(["suspend", "resume", "default_route_changed", "offline", "online"],
-            HostEventKinds.All.Select(k => (string)System.Text.Json.JsonDocument.Parse(
+            HostEventKinds.All.Select(k => System.Text.Json.JsonDocument.Parse(
                 PipeCodec.EncodeHostMessage(new HostEvent(k, null))).RootElement.GetProperty("kind").GetString()!));
         Assert.Equal(["user_tap", "launch_auto", "auto_recover", "chain_retry"],
             ChainIntentSources.All.Select(ChainIntentSources.ToWire));

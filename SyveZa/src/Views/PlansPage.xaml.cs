@@ -530,8 +530,7 @@ public sealed partial class PlansPage : Page
         if (B(key) is SolidColorBrush s)
         {
             // A new brush is created so the shared theme brush keeps its own opacity.
-            var tinted = new SolidColorBrush(s.Color) { Opacity = opacity };
-            return tinted;
+            return new SolidColorBrush(s.Color) { Opacity = opacity };
         }
         // A non-solid brush is returned without tinting.
         return B(key);
