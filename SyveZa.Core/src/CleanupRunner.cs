@@ -112,7 +112,7 @@ public static class CleanupRunner
             {
                 // Exit alone does not mean the stream has reached its end, so one second is the
                 // grace period.
-                stdout = await stdoutTask.WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+                stdout = await stdoutTask.WaitAsync(HostTimeouts.StdoutDrainAfterExit).ConfigureAwait(false);
             }
             catch (TimeoutException)
             {

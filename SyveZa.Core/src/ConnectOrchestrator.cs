@@ -697,7 +697,8 @@ public sealed partial class ConnectOrchestrator
         // A manual host start is asked for at most once per attempt, only for user taps and only
         // for these reason values. The wait then runs again with a fresh deadline.
         if (a.Intent.Source == ChainIntentSource.UserTap && !a.ManualStartTried
-            && (int)notReady.Reason is >= 1 and <= 3 or >= 6 and <= 11)
+            && notReady.Reason is >= HostNotReadyReason.CrashLoop and <= HostNotReadyReason.TakenOver
+                or >= HostNotReadyReason.ServiceMissing and <= HostNotReadyReason.UiUntrusted)
         {
             a.ManualStartTried = true;
             deps.Log($"attempt {a.AttemptId} host manual_start reason={notReady.Reason}");
@@ -1450,7 +1451,7 @@ public sealed partial class ConnectOrchestrator
         var forId = sessionAttemptId;
         endTimer?.Dispose();
         // The host gets 5 000 ms to report the stop. Arming again replaces the previous deadline.
-        endTimer = After(TimeSpan.FromMilliseconds(5_000), () => SessionEndOverdue(forId));
+        endTimer = After(TimeSpan.FromMilliseconds(DisconnectWaitMs), () => SessionEndOverdue(forId));
     }
 
     private void SessionEndOverdue(string? forId)

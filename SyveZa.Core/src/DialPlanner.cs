@@ -72,7 +72,7 @@ public sealed class DialPlanner : IDialPlanner
         {
             Candidates = Array.Empty<DialCandidate>(),
             Race = false,
-            HandshakeBudgetMs = 15000,
+            HandshakeBudgetMs = AutoRoutePolicy.HostBudgetDefaultMs,
             DecidedBy = raced.DecidedBy.EndsWith("+region", StringComparison.Ordinal) ? "manual+region" : "manual",
         };
     }
@@ -190,7 +190,7 @@ public sealed class DialPlanner : IDialPlanner
         new DialPlanOutcome.Planned(new DialPlan(
             Target: target.Name,
             Rail: AutoRoutePolicy.WireName(AutoRoutePolicy.RailOf(target)),
-            HandshakeBudgetMs: 15000,
+            HandshakeBudgetMs: AutoRoutePolicy.HostBudgetDefaultMs,
             Race: false,
             ProbeLine: true,
             Hy2First: hy2First,

@@ -25,7 +25,7 @@ public static class HostSmoke
         var channel = started.Channel;
         try
         {
-            var encoded = PipeCodec.EncodeCommand(new HostHello(1, uiVersion, uiPid));
+            var encoded = PipeCodec.EncodeCommand(new HostHello(HostSupervisorMachine.ProtocolVersion, uiVersion, uiPid));
             string helloResult;
             if (await channel.TryWriteLineAsync(encoded.Bytes, ct).ConfigureAwait(false))
             {
@@ -85,7 +85,7 @@ public static class HostSmoke
         var channel = connected.Channel;
         try
         {
-            var encoded = PipeCodec.EncodeCommand(new HostHello(1, uiVersion, uiPid));
+            var encoded = PipeCodec.EncodeCommand(new HostHello(HostSupervisorMachine.ProtocolVersion, uiVersion, uiPid));
             string helloResult;
             if (await channel.TryWriteLineAsync(encoded.Bytes, ct).ConfigureAwait(false))
             {

@@ -325,7 +325,7 @@ public sealed class HostSupervisor : IHostLink, IHostDiagnostics
                     if (serviceForm is not null && sh.ReadLoop is null) StartLoops(sh);
                     // Written straight to the slot because TrySend refuses HostHello.
                     sh.Writes.Writer.TryWrite(PipeCodec.EncodeCommand(
-                        new HostHello(1, uiVersion, uiPid)).Bytes);
+                        new HostHello(HostSupervisorMachine.ProtocolVersion, uiVersion, uiPid)).Bytes);
                 }
                 break;
             case HostSupervisorMachine.Effect.Link l

@@ -13,7 +13,7 @@ using System.Linq;
 public sealed partial class HostSupervisorMachine
 {
     private const int MaxCleanupRuns = 3;
-    private const int ProtocolVersion = 1;
+    internal const int ProtocolVersion = 1;
 
     public enum State { NotStarted, Cleaning, Spawning, Ready, Recycling, Backoff, Down, Incompatible, ShuttingDown, Exited, Linking }
 

@@ -48,14 +48,14 @@ public sealed class HostRestartPolicy
 
     /// <summary>标准链路宿主策略：窗口内最多重拉 3 次。</summary>
     public static HostRestartPolicy Default => new(
-        HostTimeouts.RestartWindow, 3, HostTimeouts.RestartBackoff);
+        HostTimeouts.RestartWindow, HostTimeouts.MaxRestarts, HostTimeouts.RestartBackoff);
 
     /// <summary>
     /// 常驻服务进程（诊断 / 后台巡检）用的宽松策略（06 §4.4）。
     /// 与链路宿主共用节流规则，换用服务自己的窗口、次数（窗口内最多 6 次）与退避表。
     /// </summary>
     public static HostRestartPolicy ForService => new(
-        HostTimeouts.ServiceRestartWindow, 6,
+        HostTimeouts.ServiceRestartWindow, HostTimeouts.ServiceMaxRestarts,
         HostTimeouts.ServiceRestartBackoff);
 
     /// <summary>登记一次拉起（monotonicMs），给出处理。</summary>

@@ -203,6 +203,6 @@ public sealed class EngineConfigService : IEngineConfigBuilder
         shapeLog(ShapeLogPrefix + shape);
 
         // The MTU returned is always 1500, whatever the server.
-        return new EngineConfigResult.Success(json, 1500, outbound, selection, shape);
+        return new EngineConfigResult.Success(json, EngineConfigBuilder.DefaultMtu, outbound, selection, shape);
     }
 }

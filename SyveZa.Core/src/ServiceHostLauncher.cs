@@ -125,9 +125,9 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
             {
                 // Access denied (5) is final and is not retried. Not found (2) and busy (231) are
                 // retried until their budgets run out.
-                case 5:
+                case Win32Errors.AccessDenied:
                     return new ServiceConnectResult.OpenDenied();
-                case 2:
+                case Win32Errors.FileNotFound:
                 {
                     // The not-found and busy budgets are tracked separately, and neither resets
                     // when the other error occurs in between.
@@ -137,7 +137,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
                     await delay(HostTimeouts.PipeAppearRetry, ct).ConfigureAwait(false);
                     continue;
                 }
-                case 231:
+                case Win32Errors.PipeBusy:
                 {
                     busySince ??= clock.MonotonicMs;
                     var leftBusy = HostTimeouts.PipeBusyMax - Since(busySince.Value);
@@ -204,7 +204,7 @@ public sealed partial class ServiceHostLauncher : IServiceHostLauncher
                 {
                     var rechecked = native.QueryService("NonoVPNHost");
                     verdict = PipeTrust.Judge(identity.OwnerSid, identity.ServerProcessId, scm.ProcessId,
-                        new ScmRecheck(rechecked.Error == 0 && rechecked.State == 4u,
+                        new ScmRecheck(rechecked.Error == 0 && rechecked.State == ServiceScmTable.StateRunning,
                             rechecked.ProcessId));
                 }
                 if (verdict == PipeTrustVerdict.Trusted)

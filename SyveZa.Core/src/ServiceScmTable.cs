@@ -29,7 +29,7 @@ public static class ServiceScmTable
     public static ScmStep AfterStartService(int error)
     {
         // 1056: ERROR_SERVICE_ALREADY_RUNNING
-        if (error != 0 && error != 1056)
+        if (error != 0 && error != Win32Errors.ServiceAlreadyRunning)
             return ScmStep.CannotStart;
 
         return ScmStep.WaitRunning;
@@ -38,7 +38,7 @@ public static class ServiceScmTable
     public static ScmReading ToReading(int error, uint state)
     {
         // 1060: ERROR_SERVICE_DOES_NOT_EXIST
-        if (error == 1060)
+        if (error == Win32Errors.ServiceDoesNotExist)
             return ScmReading.NotInstalled;
         // Any other failure reads as Unreadable, and so does any state outside 1 to 4 below.
         if (error != 0)

@@ -42,7 +42,7 @@ public sealed class TelemetryOutbox
         Func<IReadOnlyList<string>> hostPool,
         Func<int> bootTier,
         bool gateClosed,
-        int maxBodyBytes = 524288,
+        int maxBodyBytes = TelemetrySendRules.MaxBodyBytes,
         Func<bool>? sendAllowed = null,
         Func<string, bool>? keepWhenOff = null)
     {
@@ -100,12 +100,12 @@ public sealed class TelemetryOutbox
             }
             queue.Add(new TelemetryQueueItem(nextId++, wire.EventType, noRetry || wire.NoRetry, wire.Wire));
             // Keeps the newest 200 by dropping from the front, the oldest.
-            if (queue.Count > 200)
-                queue.RemoveRange(0, queue.Count - 200);
+            if (queue.Count > TelemetrySendRules.QueueCap)
+                queue.RemoveRange(0, queue.Count - TelemetrySendRules.QueueCap);
             PersistLocked();
             // 20 or more pending items arm an immediate drain; fewer wait 5 s so more can join the
             // batch. ArmLocked only ever moves the due time earlier.
-            ArmLocked(clock.MonotonicMs + (queue.Count >= 20 ? 0 : BatchDelayMs));
+            ArmLocked(clock.MonotonicMs + (queue.Count >= TelemetrySendRules.BatchTriggerCount ? 0 : BatchDelayMs));
         }
         return true;
     }
@@ -232,7 +232,7 @@ public sealed class TelemetryOutbox
     private List<TelemetryQueueItem> TakeBatchLocked()
     {
         // At most the 50 oldest items. TakeCount decides how many of them go into the body.
-        var take = Math.Min(queue.Count, 50);
+        var take = Math.Min(queue.Count, TelemetrySendRules.BatchMax);
         var sizes = new int[take];
         for (var i = 0; i < take; i++) sizes[i] = queue[i].Wire.Length;
         return queue.GetRange(0, TelemetrySendRules.TakeCount(sizes, maxBodyBytes));
@@ -269,7 +269,7 @@ public sealed class TelemetryOutbox
             if (result.Outcome == SendStop.None)
             {
                 // The sticky host is recorded only for tier 2 and above.
-                if (tier >= 2) result.DeliveredHost = host;
+                if (tier >= TelemetrySendRules.MinRotationTier) result.DeliveredHost = host;
                 return result;
             }
             // A rate limit ends the round without trying other hosts.

@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
             }
             var work = display.WorkArea;
             var workRect = new WindowSizing.Rect(work.X, work.Y, work.Width, work.Height);
-            var target = WindowSizing.Compute(dpi, workRect, defaultWidth: 1280, defaultHeight: 800);
+            var target = WindowSizing.Compute(dpi, workRect, defaultWidth: WindowSizing.DefaultWidth, defaultHeight: WindowSizing.DefaultHeight);
             // A null target leaves the system placement. The log still records the bounds the
             // window actually has.
             if (target is { } t)

@@ -227,7 +227,7 @@ public class APIClient
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // Only the first three pool hosts are tried. An empty pool skips the loop and ends at the
         // null-response branch below.
-        var hosts = ControlPlane.HostPool().Take(3).ToList();
+        var hosts = ControlPlane.HostPool().Take(ControlPlane.MaxHostsPerRequest).ToList();
         Exception? transportError = null;
         string? bearer = null;                         // resolved once, lazily, on the first attempt
         HttpResponseMessage? response = null;
@@ -271,7 +271,7 @@ public class APIClient
         // only when the host list is empty.
         if (response == null)
         {
-            _transport[transportKey] = new ApiTransportInfo(0, null, -1004, sw.ElapsedMilliseconds);
+            _transport[transportKey] = new ApiTransportInfo(0, null, SubscriptionFetchTelemetry.CannotConnectToHost, sw.ElapsedMilliseconds);
             throw APIException.Network(
                 transportError ?? new InvalidOperationException("控制面域池为空"));
         }

@@ -63,8 +63,8 @@ internal static class DiagnosticsExport
         {
             // Tail caps: 512 * 1024 = 524,288 bytes for the host log and 256 * 1024 = 262,144 for
             // the app log.
-            var hostTail = LogTail.Read(HostLogPaths(), 512 * 1024);
-            var appTail = LogTail.Read(Paths("app"), 256 * 1024);
+            var hostTail = LogTail.Read(HostLogPaths(), DiagnosticsReport.HostLogTailBytes);
+            var appTail = LogTail.Read(Paths("app"), DiagnosticsReport.AppLogTailBytes);
             // The crash-mark scan reads up to 8 << 20 = 8,388,608 bytes of the same host logs, 16
             // times the tail. Marks older than the tail can still show up.
             return DiagnosticsReport.Compose(
@@ -80,7 +80,7 @@ internal static class DiagnosticsExport
                     new DiagSection("9 default route", route),
                     new DiagSection("7 host log tail", hostTail, true, true),
                     new DiagSection("7b app log tail", appTail, true, true),
-                }, strict.Redact, 2000000);
+                }, strict.Redact, DiagnosticsReport.MaxBytes);
         }, ct);
     }
 

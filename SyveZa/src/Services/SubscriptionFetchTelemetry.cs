@@ -23,7 +23,7 @@ public static class SubscriptionFetchTelemetry
     private const int Unknown = -1;
     private const int TimedOut = -1001;
     private const int CannotFindHost = -1003;
-    private const int CannotConnectToHost = -1004;
+    internal const int CannotConnectToHost = -1004;
     private const int NetworkConnectionLost = -1005;
     private const int NotConnectedToInternet = -1009;
     private const int SecureConnectionFailed = -1200;

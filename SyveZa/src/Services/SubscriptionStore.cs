@@ -590,7 +590,7 @@ public partial class SubscriptionStore : ObservableObject
         // Seeding the last tick keeps the first tick from looking like a wake from sleep.
         _lastTickUnix = CorrectedNow();
         _cadenceTimer = queue.CreateTimer();
-        _cadenceTimer.Interval = TimeSpan.FromSeconds(30);
+        _cadenceTimer.Interval = TimeSpan.FromSeconds(RefreshCadence.TickSecs);
         _cadenceTimer.Tick += async (_, _) => await CadenceTickAsync();
         _cadenceTimer.Start();
         // NetworkAddressChanged is raised off the UI thread. TryEnqueue moves NotifyWake back onto
@@ -667,8 +667,8 @@ public partial class SubscriptionStore : ObservableObject
             await RefreshAsync("poll");
             // A refresh that ended on cached data backs off 300 s. An upgrade-required verdict
             // backs off 3600 s. These are measured from the poll's start time.
-            if (UsingCachedConfig) _deferUntilUnix = now + 300;
-            else if (LastErrorCode == "client_upgrade_required") _deferUntilUnix = now + 3600;
+            if (UsingCachedConfig) _deferUntilUnix = now + RefreshCadence.BusyDeferSecs;
+            else if (LastErrorCode == "client_upgrade_required") _deferUntilUnix = now + RefreshCadence.UpgradeDeferSecs;
         }
         catch (Exception ex)
         {

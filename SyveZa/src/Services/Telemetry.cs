@@ -40,7 +40,7 @@ namespace SyveZa.Services
             return new TelemetryOutbox(new NullQueueStore(), new NullTransport(),
                 new SystemClock(), new SystemScheduler(),
                 () => Array.Empty<string>(), () => 2,
-                true, 524288, null, null);
+                true, TelemetrySendRules.MaxBodyBytes, null, null);
         }
 
         /// <summary>NsBuildNumber assembly metadata; absent -> null.</summary>

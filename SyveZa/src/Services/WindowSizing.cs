@@ -17,8 +17,8 @@ internal static class WindowSizing
     }
 
     // The design size the log line reports as wanted, in effective (96-DPI) pixels.
-    private const int DefaultWidth = 1280;
-    private const int DefaultHeight = 800;
+    internal const int DefaultWidth = 1280;
+    internal const int DefaultHeight = 800;
 
     /// <summary>The DPI to compute with; an unreadable 0 counts as 96.</summary>
     public static uint EffectiveDpi(uint dpi) => WindowMinimum.EffectiveDpi(dpi);
