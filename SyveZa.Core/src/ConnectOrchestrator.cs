@@ -185,7 +185,12 @@ public sealed partial class ConnectOrchestrator
         Post(() => OnSubscriptionServers(ids, currentIsSlowPool, newHasMainLine));
     }
 
-    public void SubscriptionErased() => Post(() => OnSubscriptionServers([], false, false));
+    public void SubscriptionErased() => Post(() =>
+    {
+        if (SubscriptionErasePolicy.NeedsDisconnect(disconnectPending,
+                status is TunnelStatus.Connected or TunnelStatus.Degraded or TunnelStatus.Connecting, LaneBusy))
+            OnDisconnect(SubscriptionErasePolicy.DisconnectReason);
+    });
 
     private void OnSubscriptionServers(IReadOnlyList<string> ids, bool currentIsSlowPool, bool newHasMainLine)
     {

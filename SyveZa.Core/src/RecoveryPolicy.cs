@@ -152,7 +152,7 @@ public sealed class RecoveryPolicy : IRecoveryPolicy {
         var secs = WholeSeconds(uptime);
         if (Gate.Verdict(uptime, now) is { } denial) {
             telemetry.Log(RecoveryTelemetry.AutoReconnect(session.Target, ok: false, AutoReconnectPolicy.DenialWire(denial),
-                string.Create(CultureInfo.InvariantCulture, $"uptime={secs}s attempts_in_window={Gate.Attempts.Count}")));
+                string.Create(CultureInfo.InvariantCulture, $"uptime={secs}s attempts_in_window={Gate.AttemptsInWindow(now)}")));
             return new RecoveryVerdict.None();
         }
         // Recorded only when allowed, so a denied drop does not count toward the window.

@@ -93,6 +93,17 @@ public sealed class ConnectOrchestratorTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task ErasedSubscriptionDisconnectsAConnectedTunnel()
+    {
+        await TapAndConnect();
+        orchestrator.SubscriptionErased();
+
+        var disconnect = await host.Next<HostDisconnect>();
+        Assert.Equal(SubscriptionErasePolicy.DisconnectReason, disconnect.Reason);
+        await Until(s => s.Status is TunnelStatus.Disconnecting);
+    }
+
+    [Fact]
     public async Task SwitchWhileConnectedRedialsAndSwitchBackToAutoRedialsAgain()
     {
         var first = await TapAndConnect();
