@@ -143,8 +143,6 @@ public enum HostNotReadyReason
     PipeUntrusted = 9,
     OtherSession = 10,
     UiUntrusted = 11,
-    IssuesFound, Disabled, CannotStart, RestartExhausted, Terminated, ServiceDenied, ServiceBusy,
-    ServicePipeBad, ScmUnavailable, TokenUnresolved, GateRejected,
 }
 
 public enum HostQueryKind

@@ -231,7 +231,7 @@ public sealed partial class HostSupervisorMachine
                     HostIncidentKind.PipeUntrusted, fx);
                 return;
             case ServiceConnectResult.NotInstalled:
-                GoDown(HostNotReadyReason.HostMissing, "服务没装",
+                GoDown(HostNotReadyReason.ServiceMissing, "服务没装",
                     missingReported ? null : HostIncidentKind.HostMissing, fx);
                 missingReported = true;
                 return;

@@ -242,13 +242,13 @@ public sealed class HostSupervisor : IHostLink, IHostDiagnostics
     /// keeps it waiting.
     /// </summary>
     private static bool IsSettled(HostReadiness r) => r is HostReadiness.Ready
-        or HostReadiness.NotReady { Reason: HostNotReadyReason.IssuesFound
-            or HostNotReadyReason.Disabled or HostNotReadyReason.CannotStart
-            or HostNotReadyReason.RestartExhausted or HostNotReadyReason.Terminated }
-        or HostReadiness.NotReady { Reason: HostNotReadyReason.ServiceDenied
-            or HostNotReadyReason.ServiceBusy or HostNotReadyReason.ServicePipeBad
-            or HostNotReadyReason.ScmUnavailable or HostNotReadyReason.TokenUnresolved
-            or HostNotReadyReason.GateRejected };
+        or HostReadiness.NotReady { Reason: HostNotReadyReason.CrashLoop
+            or HostNotReadyReason.HostMissing or HostNotReadyReason.TakenOver
+            or HostNotReadyReason.Incompatible or HostNotReadyReason.ShuttingDown }
+        or HostReadiness.NotReady { Reason: HostNotReadyReason.ServiceMissing
+            or HostNotReadyReason.ServiceStopped or HostNotReadyReason.ServiceCannotStart
+            or HostNotReadyReason.PipeUntrusted or HostNotReadyReason.OtherSession
+            or HostNotReadyReason.UiUntrusted };
 
     // 入队列与取出互斥: 只有一个调用方在排空队列
     private void Post(HostSupervisorMachine.Event e)

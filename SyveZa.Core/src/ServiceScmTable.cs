@@ -20,7 +20,7 @@ public static class ServiceScmTable
             ScmReading.Running => ScmStep.ConnectPipe,
             ScmReading.StartPending => ScmStep.WaitRunning,
             ScmReading.DeadlineReached => ScmStep.CannotStart,
-            ScmReading.Stopped when !waiting => mayStart ? ScmStep.CallStartService : ScmStep.ConnectPipe,
+            ScmReading.Stopped when !waiting => mayStart ? ScmStep.CallStartService : ScmStep.StoppedNoStart,
             ScmReading.Stopped => startCalled ? ScmStep.CannotStart : ScmStep.WaitRunning,
             _ => ScmStep.ScmUnavailable,
         };

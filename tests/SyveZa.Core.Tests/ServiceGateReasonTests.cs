@@ -28,6 +28,12 @@ public class ServiceGateReasonTests
             .ConnectAsync(1, false, CancellationToken.None);
 
     [Fact]
+    public void AStoppedServiceThatMayNotStartIsNotDialled()
+    {
+        Assert.Equal(ScmStep.StoppedNoStart, ServiceScmTable.Decide(ScmReading.Stopped, mayStart: false, waiting: false, startCalled: false));
+    }
+
+    [Fact]
     public async Task BufferedGateRejectionIsReportedAsSuch()
     {
         // The rejection is the unterminated last line, after an unrelated one.
