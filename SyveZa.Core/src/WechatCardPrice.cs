@@ -111,8 +111,9 @@ public static class WechatCardPrice
         string? name = NameKeyOf(plan.Id);
         // An empty estimate falls back to the list price, just as a null one does.
         string payText = string.IsNullOrEmpty(money.ApproxTotal) ? money.Price : money.ApproxTotal;
+        // Scales the price the card shows, so without an estimate the list price is scaled.
         string Approx(int minor, bool bare = false)
-            => ApproxOf(money, minor, bare, prefix);
+            => ApproxOf(payText, money.AmountMinor, money.Price, minor, bare, prefix);
         string? Save(string struckText, string paidText) => SavePill(struckText, paidText, prefix, pillTemplate);
 
         PlanFirstPurchase? fp = plan.FirstPurchase;

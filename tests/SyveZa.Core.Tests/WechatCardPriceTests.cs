@@ -24,6 +24,8 @@ public class WechatCardPriceTests
             Usd = new PlanPrice { Price = "HK$16.27", AmountMinor = 1627 },
             FirstPurchase = new PlanFirstPurchase { Price = "HK$8.13", AmountMinor = 813 },
         };
+        var month = new PlanDTO { Id = "month", Usd = new PlanPrice { Price = "HK$56.97", AmountMinor = 5697 } };
+        var quarterly = new PlanDTO { Id = "quarterly", Usd = new PlanPrice { Price = "HK$138.37", AmountMinor = 13837 } };
         var year = new PlanDTO
         {
             Id = "year",
@@ -36,5 +38,8 @@ public class WechatCardPriceTests
 
         var promo = WechatCardPrice.Build(year, [week, year], false, false, k => Texts[k]);
         Assert.Equal(("HK$347.67", "HK$683.71", "Save HK$336.04"), (promo.Pay, promo.Struck, promo.Pill));
+
+        var threeMonths = WechatCardPrice.Build(quarterly, [week, month, quarterly, year], false, false, k => Texts[k]);
+        Assert.Equal(("HK$138.37", "HK$170.91", "Save HK$32.54"), (threeMonths.Pay, threeMonths.Struck, threeMonths.Pill));
     }
 }
