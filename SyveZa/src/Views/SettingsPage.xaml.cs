@@ -204,7 +204,9 @@ public sealed partial class SettingsPage : Page
         DevicesRefreshBtn.IsEnabled = !devices.Loading;
         DevicesErrorText.Text = devices.Error ?? "";
         DevicesErrorText.Visibility = devices.Error is null ? Visibility.Collapsed : Visibility.Visible;
-        ResetDevicesBtn.Visibility = list.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        ResetDevicesBtn.Visibility = DeviceRules.ShowResetAll(list.Count) ? Visibility.Visible : Visibility.Collapsed;
+        DevicesSection.Visibility = DeviceRules.ShowSection(AuthStore.Instance.IsSignedIn, SubscriptionStore.Instance.IsFree, list.Count)
+            ? Visibility.Visible : Visibility.Collapsed;
 
         var zh = Localization.Instance.Current == Localization.AppLanguage.ZhHans;
         var now = DateTimeOffset.UtcNow;
@@ -214,7 +216,7 @@ public sealed partial class SettingsPage : Page
             var d = list[i];
             var title = DeviceTitle(d);
             // This computer is recognised by the device id it sends with every request.
-            var current = string.Equals(d.Fingerprint, Telemetry.DeviceId, StringComparison.Ordinal);
+            var current = DeviceRules.IsCurrent(d.Fingerprint, Telemetry.DeviceId);
             var busy = devices.BusyId == d.Id;
             rows.Add(new DeviceRowItem
             {
