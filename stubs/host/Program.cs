@@ -469,15 +469,16 @@ internal static class Program
         var timeout = Math.Max(1, Int(m, "timeout_ms") ?? 1000);
         _ = Task.Run(async () =>
         {
+            var sw = Stopwatch.StartNew();
+            var results = new JsonObject();
             try
             {
-                var sw = Stopwatch.StartNew();
                 var measured = await Task.WhenAll(targets.Select(t => MeasureAsync(t.Host, t.Port, samples, timeout))).ConfigureAwait(false);
-                var results = new JsonObject();
                 for (var i = 0; i < targets.Count; i++) results[targets[i].Id] = new JsonObject { ["ms"] = measured[i].Ms, ["loss"] = measured[i].Loss };
-                Emit(new JsonObject { ["type"] = "probe_result", ["req_id"] = req, ["bound"] = true, ["elapsed_ms"] = sw.ElapsedMilliseconds, ["results"] = results });
             }
+            // Free before answering: a pass the client sends on this answer is not refused as busy.
             finally { Volatile.Write(ref probeBusy, 0); }
+            Emit(new JsonObject { ["type"] = "probe_result", ["req_id"] = req, ["bound"] = true, ["elapsed_ms"] = sw.ElapsedMilliseconds, ["results"] = results });
         });
     }
 
