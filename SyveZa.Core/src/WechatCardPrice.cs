@@ -66,9 +66,6 @@ public static class WechatCardPrice
     /// 价目里的价格换算成当前用户的「预计应收」；bare 时用 ApproxPriceText.Bare 去掉前缀。
     /// 没有预计应收就原样返回价目价。
     /// </summary>
-    internal static string ApproxOf(PlanPrice money, int minor, bool bare, string prefix)
-        => ApproxOf(money.ApproxTotal, money.AmountMinor, money.Price, minor, bare, prefix);
-
     internal static string ApproxOf(string? approxTotal, int amountMinor, string price, int minor, bool bare, string prefix)
     {
         var approx = approxTotal is null ? null
