@@ -125,7 +125,7 @@ public static class PipeCodec
                 var f = new FieldReader(root);
                 HostCommand? command = null;
                 HostQuery? query = null;
-                // Stays null for commands; only the query cases fill it.
+                // Stays null for commands; only the query and diag cases fill it.
                 string? reqId = null;
                 switch (type)
                 {
@@ -146,11 +146,14 @@ public static class PipeCodec
                         reqId = f.Str("req_id");
                         query = new BaselineQuery(f.StrList("hosts"), f.Int("timeout_ms"));
                         break;
+                    case "diag":
+                        reqId = f.Str("req_id");
+                        break;
                     default:
                         return new UiLine(LineStatus.Unknown, null, null, null, SanitizeType(type), "unknown_type");
                 }
-                // On Ok, exactly one of command and query is set, and reqId is set only together
-                // with a query.
+                // On Ok, exactly one of command and query is set, except for diag, which sets
+                // neither and carries only reqId; reqId is set only with a query or diag.
                 return f.Bad is null ? new UiLine(LineStatus.Ok, command, query, reqId, type, string.Empty) : new UiLine(LineStatus.Invalid, null, null, null, type, f.Bad);
             }
             catch (InvalidOperationException) { return new UiLine(LineStatus.Invalid, null, null, null, string.Empty, "bad_string"); }
@@ -783,6 +786,6 @@ public static class PipeCodec
     public sealed record HostLine(LineStatus Status, HostMessage? Message, string Type, string Reason);
 
     /// <summary>解一行 UI 线的结果：Status=Ok 时命令或查询非空、
-    /// 查询带 req_id；非 Ok 同上。</summary>
+    /// 查询带 req_id（diag 只带 req_id）；非 Ok 同上。</summary>
     public sealed record UiLine(LineStatus Status, HostCommand? Command, HostQuery? Query, string? ReqId, string Type, string Reason);
 }

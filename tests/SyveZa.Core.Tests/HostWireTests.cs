@@ -65,6 +65,13 @@ public class HostWireTests
     }
 
     [Fact]
+    public void TheSelfCheckRequestDecodesOnTheHostSide()
+    {
+        var line = PipeCodec.DecodeUiLine(PipeCodec.EncodeDiag("d3").Bytes);
+        Assert.Equal((PipeCodec.LineStatus.Ok, "diag", "d3"), (line.Status, line.Type, line.ReqId));
+    }
+
+    [Fact]
     public void EnumsWriteTheirWireStrings()
     {
         Assert.Equal(["suspend", "resume", "default_route_changed", "offline", "online"],
